@@ -62,6 +62,15 @@ namespace VD.Core
 		static NLog.Logger logger = NLog.LogManager.GetCurrentClassLogger();
 		#endregion Fields
 
+		/// <summary>
+		/// Which stream of a site a location is, when the site names no quality
+		/// </summary>
+		public enum KbpsPriority
+		{
+			high,
+			max
+		}
+
 		#region Extentions
 		/// <summary>
 		/// Get the next available quality level or int.MaxValue if the quality is already the lowest

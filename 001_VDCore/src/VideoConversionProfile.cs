@@ -1,5 +1,4 @@
 using System;
-using VD.Core.UI.CellRenderer;
 using System.ComponentModel;
 using System.Text;
 using VD.Core.UI;

@@ -8,9 +8,7 @@ using System.Windows.Forms;
 using System.IO;
 using System.Windows;
 using VD.Core.VideoConversion;
-using VD.Core.VideoPlayers;
 using VD.Core.FileGarbage;
-using VD.Core.FileManagement;
 using NLog;
 
 namespace VD.Core.Tasks
@@ -261,7 +259,7 @@ namespace VD.Core.Tasks
                         // The overlay file named in a movie filter is resolved against the
                         // application folder, which is also the encoder's working directory. It is
                         // deleted with the task's garbage.
-                        string movie = Core.Util.TextUtil.JustAfter(conversionString, "-vf \"movie='", "' [logo");
+                        string movie = TextUtil.JustAfter(conversionString, "-vf \"movie='", "' [logo");
                         GarbageFileManager.Instance.AddFile(Path.Combine(currentDir, movie), GarbageID);
                         GarbageFileManager.Instance.AddFile(tempTarget, GarbageID);
 
@@ -302,7 +300,7 @@ namespace VD.Core.Tasks
                                         if (data.Contains("Duration: "))
                                         {
                                             TimeSpan durationTS;
-                                            if (TimeSpan.TryParse(Core.Util.TextUtil.JustAfter(data, "Duration: ", ","), out durationTS))
+                                            if (TimeSpan.TryParse(TextUtil.JustAfter(data, "Duration: ", ","), out durationTS))
                                             {
                                                 duration = (int)durationTS.TotalSeconds;
                                                 backgroundWorker.ReportProgress(0, duration);
@@ -316,7 +314,7 @@ namespace VD.Core.Tasks
                                             // line reports nothing. With duration 90, time 45
                                             // gives 45*100/90 = 50 percent. A time beyond the
                                             // duration gives 100, and an unknown duration gives 0.
-                                            if (int.TryParse(Core.Util.TextUtil.JustAfter(data, "time=", "."), out time))
+                                            if (int.TryParse(TextUtil.JustAfter(data, "time=", "."), out time))
                                             {
                                                 backgroundWorker.ReportProgress(time > duration ? 100 : duration > 0 ? (int)(time * 100 / duration) : 0, duration);
                                             }

@@ -1,16 +1,9 @@
 using System;
 using NLog;
 using VD.Core.ErrorManagement;
-using VD.Core.FilesOperations;
 using VD.Core.Protocols;
-using VD.Core.Settings;
-using VD.Core.Statistics;
 using VD.Core.Video;
 using VD.Core.VideoConversion;
-using VD.Core.Schedule;
-using VD.Core.ResourceSplitters;
-using VD.Core.ResourceJoiners;
-using VD.Core.Utils;
 
 namespace VD.Core.Tasks
 {

@@ -5,7 +5,6 @@ using System.Text;
 using System.Threading;
 using System.Windows;
 using VD.Core.VideoConversion;
-using VD.Core.VideoDetect;
 
 namespace VD.Core.Tasks
 {

@@ -1,18 +1,13 @@
 using System;
 using System.Windows;
 using System.Windows.Controls;
-using VD.PreferencesProviders;
 using WPFLocalization;
 using System.Windows.Forms;
 using NLog;
-using VD.Core.FormatResolvers;
 using Microsoft.Win32;
-using VD.Core.Preferences;
-using VD.Core.DownloadManagement;
 using VD.Core.VideoConversion;
 using VD.Core;
 using System.Windows.Markup;
-using VD.Core.Localization;
 
 namespace VD.Core.VideoConversion
 {

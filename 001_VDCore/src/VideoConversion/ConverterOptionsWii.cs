@@ -1,6 +1,5 @@
 using System.Windows.Controls;
 
-using VD.Core.Converters;
 
 namespace VD.Core.VideoConversion
 {

@@ -6,15 +6,10 @@ using System.IO;
 using System.Windows;
 using WPFLocalization;
 using NLog;
-using VD.PreferencesProviders;
-using VD.VDControls;
 using VD.Core.ErrorManagement;
-using VD.Core.Preferences;
 using System.Xml.XPath;
 using System.Windows.Threading;
 using System.Windows.Controls;
-using VD.Core.GA;
-using VD.Core.Localization;
 using VD.Core.FileGarbage;
 
 namespace VD.Core.VideoConversion

@@ -3,14 +3,14 @@ using System.IO;
 using System.Xml.Serialization;
 using System.Xml;
 using System.Windows;
-using SELTARIX.Core.Integration;
-using SELTARIX.Core.Common;
+using VD.Core.Integration;
+using VD.Core.Common;
 using WPFLocalization;
 using NLog;
 using System.ComponentModel;
 using Microsoft.Win32;
 
-namespace SELTARIX.Core
+namespace VD.Core
 {
 	/// <summary>
 	/// This is a single shared settings object, saved with XmlSerializer. Every public read/write
@@ -800,7 +800,7 @@ namespace SELTARIX.Core
                     serializer.Serialize(fs, instance);
                 }
                 OnSaved();
-                SELTARIX.Core.Feeds.FeedsManager.Instance.Save();
+                VD.Core.Feeds.FeedsManager.Instance.Save();
             }
             catch (Exception ex)
             {

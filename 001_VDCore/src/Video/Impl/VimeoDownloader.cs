@@ -7,7 +7,6 @@ using System.Xml;
 using System.Xml.Linq;
 using System.Text.RegularExpressions;
 using NLog;
-using VD.PreferencesProviders;
 
 namespace VD.Core.Video.Impl
 {

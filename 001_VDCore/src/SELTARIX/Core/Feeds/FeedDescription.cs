@@ -1,7 +1,7 @@
 using System;
 using System.ComponentModel;
 
-namespace SELTARIX.Core.Feeds
+namespace VD.Core.Feeds
 {
     [Serializable]
     public class FeedDescription : INotifyPropertyChanged
