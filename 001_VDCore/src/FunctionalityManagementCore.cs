@@ -187,7 +187,7 @@ namespace VD.Core {
         /// <summary>
         /// A null message leaves the dialog's own text in place.
         /// </summary>
-        public bool CheckAvailability(LimitedFunctions functionality, bool displayNotification, Window owner) {
+        public bool CheckAvailability(LimitedFunctions functionality, bool displayNotification, Window owner = null) {
             return CheckAvailability(functionality, displayNotification, null, owner);
         }
 
