@@ -66,7 +66,7 @@ namespace VD.Core.VideoConversion
 
 					// handle logos
 					string jpg = TextUtil.JustAfter(conversionString, "-vf \"movie='", "' [logo");
-					if (jpg != null)
+					if (!string.IsNullOrEmpty(jpg))
 					{
 						GarbageFileManager.Instance.AddFile(Path.Combine(fmgDir, jpg), identity);
 					}
@@ -164,6 +164,7 @@ namespace VD.Core.VideoConversion
 				FFMpegException ex = new FFMpegException(LocExtension.GetString("ConversionErrorOccured"));
 				ex.FFmpegLog = log.ToString();
 				ex.ConversionParameters = conversionParameters;
+				throw ex;
 			}			
 		}
 

@@ -2,7 +2,7 @@ using System;
 using System.Windows.Controls;
 
 
-namespace SELTARIX.Core.VideoConversion
+namespace VD.Core.VideoConversion
 {
     /// <summary>
     /// Interaction logic for ConverterOptionsIPad.xaml

@@ -3,10 +3,9 @@ using System.Windows;
 using System.Windows.Controls;
 
 using NLog;
-using SELTARIX;
 
 
-namespace SELTARIX.Core.VideoConversion
+namespace VD.Core.VideoConversion
 {
 	/// <summary>
 	/// Interaction logic for ConverterOptionsIPod.xaml
@@ -21,7 +20,7 @@ namespace SELTARIX.Core.VideoConversion
 		public static string[] GetConversionString(VideoConversionProfile profile)
 		{
 			const string CMD_LINE_LOW = "-threads 2 -y -i \"{0}\" -s 320x240 -r 30000/1001 -b 200k -bt 240k -vcodec libx264 -coder 0 -bf 0 -flags2 -wpred-dct8x8 -level 13 -maxrate 768k -bufsize 3M -acodec aac -strict experimental -ac 2 -ar 48000 -ab 160k [vol] \"{1}\"";
-			const string CMD_LINE_HI = "-threads 2 -y -i \"{0}\" -s 640x480 -r 30000/1001 -b 200k -bt 240k -vcodec libx264 coder 0 -bf 0 -refs 1 -flags2 -wpred-dct8x8 -level 30 -maxrate 10M -bufsize 10M -acodec aac -strict experimental -ac 2 -ar 48000 -ab 160k [vol] \"{1}\"";
+			const string CMD_LINE_HI = "-threads 2 -y -i \"{0}\" -s 640x480 -r 30000/1001 -b 200k -bt 240k -vcodec libx264 -coder 0 -bf 0 -refs 1 -flags2 -wpred-dct8x8 -level 30 -maxrate 10M -bufsize 10M -acodec aac -strict experimental -ac 2 -ar 48000 -ab 160k [vol] \"{1}\"";
 
 			string cmd;
 
