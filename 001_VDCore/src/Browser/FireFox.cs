@@ -87,7 +87,7 @@ namespace VD.Core.Browser
 
 
                                         bool lNetworkProxyShareSettings = false;
-                                        bool.TryParse(lNetworkProxyTypeString, out lNetworkProxyShareSettings);
+                                        bool.TryParse(lNetworkProxyShareSettingsString, out lNetworkProxyShareSettings);
 
                                         lProxySettings = new ProxySettings();
 
@@ -250,7 +250,7 @@ namespace VD.Core.Browser
 
         /// <summary>
         /// Replaces every occurrence of the existing user_pref(...) text, or appends a new line
-        /// ending in ';' when the name does not occur at all.
+        /// ending in ';' when the preference is not set.
         /// </summary>
         private string SetConfigParameterValue(string parameterName, string parameterValue, string configValues)
         {
@@ -262,7 +262,7 @@ namespace VD.Core.Browser
             if (configValues.Contains(parameterName))
             {
                 Match lMatch = Regex.Match(configValues, string.Format(SETTINGS_PARSE_TEMPLATE, parameterName), RegexOptions.Multiline);
-                if (lMatch != null)
+                if (lMatch.Success)
                 {
                     lResult = configValues.Replace(lMatch.Value, lNewParameter);
                 }
