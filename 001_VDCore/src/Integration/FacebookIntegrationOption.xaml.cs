@@ -90,11 +90,12 @@ namespace VD.Core.Integration {
         
 
         /// <summary>
-        /// Runs only when the box is checked, not when it is unchecked; authorization starts only
-        /// if no token is stored.
+        /// Runs when the box is checked or unchecked and stores the choice; authorization starts
+        /// only when it is checked and no token is stored.
         /// </summary>
         private void chkFacebookNotifier_Checked(object sender, RoutedEventArgs e) {
             logger.Trace("chkFacebookNotifier_Checked");
+            PostMyActivity = chkFacebookNotifier.IsChecked == true;
             if (chkFacebookNotifier.IsChecked == true && String.IsNullOrEmpty(AccessToken)) {
                 MessageBox.Show(LocExtension.GetString("FacebookPublishNotification"), LocExtension.GetString("ApplicationName"), MessageBoxButton.OK, MessageBoxImage.Information);
                 AuthorizeApplication();

@@ -97,7 +97,7 @@ namespace VD.Core.Integration
 
     private void btnDisconnect_Click(object sender, RoutedEventArgs e)
     {
-      LocalCookieContainer = new CookieContainer();
+      LocalCookieContainer = null;
       Password = null;
       Username = null;
       txtConnectionStatus.Text = ConnectionStatusString;
