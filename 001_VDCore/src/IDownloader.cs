@@ -26,4 +26,14 @@ namespace VD.Core
 
         ResourceLocation GetNextResourceLocation();
     }
+
+    /// <summary>
+    /// Splits the bytes of a remote file into the ranges of a segmented download.
+    /// </summary>
+    public interface ISegmentCalculator
+    {
+        CalculatedSegment[] GetSegments(int segmentCount, RemoteFileInfo remoteFileInfo);
+
+        CalculatedSegment[] GetSegments(int segmentCount, long initialPosition, RemoteFileInfo remoteFileInfo);
+    }
 }

@@ -101,6 +101,19 @@ namespace VD.Core
             get { return TextUtil.GetDomain(URL); }
         }
 
+        /// <summary>
+        /// A new protocol provider for this location, for the downloader to fetch it with: of
+        /// the type ProtocolProviderType names, else the one registered for the URL's scheme.
+        /// </summary>
+        public IProtocolProvider BindProtocolProviderInstance(IDownloader downloader)
+        {
+            if (string.IsNullOrEmpty(ProtocolProviderType))
+            {
+                return ProtocolProviderFactory.GetProvider(URL);
+            }
+            return (IProtocolProvider)Activator.CreateInstance(Type.GetType(ProtocolProviderType, true));
+        }
+
         public override string ToString()
         {
             return URL;

@@ -91,6 +91,7 @@ namespace VD.Core.Tasks
             // Subscribed on each run and removed in finally, so the shared manager stops reporting
             // to this task once the run ends.
             manager.BurningProgressChanged += new EventHandler<BurningProgressChangedEventArgs>(burner_BurningProgressChanged);
+            manager.BurningStatusChanged += new EventHandler<BurningStatusChangedEventArgs>(burner_BurningStatusChanged);
             string downloadFolder = null;
             try
             {
@@ -151,7 +152,7 @@ namespace VD.Core.Tasks
 					e.Result = Task.TaskStatus.Ended;
 				}
 				else
-					throw new TelmeLinException("NotVideoFilesSpecified");
+					throw new TelmeLinException(LocExtension.GetString("NotVideoFilesSpecified"));
             } catch (Exception ex)
             {
                 logger.TraceException("Invoke", ex);
@@ -162,6 +163,7 @@ namespace VD.Core.Tasks
             finally
             {
                 manager.BurningProgressChanged -= new EventHandler<BurningProgressChangedEventArgs>(burner_BurningProgressChanged);
+                manager.BurningStatusChanged -= new EventHandler<BurningStatusChangedEventArgs>(burner_BurningStatusChanged);
                 // Cleanup runs here on the worker thread and again in RunWorkerCompleted.
                 GarbageFileManager.Instance.CollectMyGarbage(this.GarbageID);
             }

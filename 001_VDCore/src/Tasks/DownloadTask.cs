@@ -133,13 +133,13 @@ namespace VD.Core.Tasks
 			if (String.IsNullOrEmpty(conversionProfile.FileLocation))
 			{
 				// Path.ChangeExtension accepts FileFormat with or without a leading dot. The other
-				// branch appends it as is, so there it must carry its own dot.
+				// branch adds the dot, since no profile's FileFormat carries one.
 				SpecifiedTargetFile = Path.ChangeExtension(SpecifiedTargetFile, conversionProfile.FileFormat);
 			}
 			else
 			{
 				SpecifiedTargetFile = Path.Combine(Path.GetDirectoryName(SpecifiedTargetFile),
-				                                        Path.GetFileNameWithoutExtension(SpecifiedTargetFile) +
+				                                        Path.GetFileNameWithoutExtension(SpecifiedTargetFile) + "." +
 				                                        conversionProfile.FileFormat);
 			}
 			OutputProfile = conversionProfile;
@@ -257,7 +257,7 @@ namespace VD.Core.Tasks
 			{
 				Mirrors = new List<ResourceLocation>();
 			}
-			if (this.conversionProfile.TargetDevice == TargetDevice.ORIGINAL && Mirrors.Count > 0)
+			if (this.conversionProfile.TargetDevice == VideoConversionProfile.TargetDevices.Original && Mirrors.Count > 0)
 			{
 				// For the ORIGINAL device the stream type's enum member name becomes the
 				// extension.
@@ -1169,6 +1169,8 @@ namespace VD.Core.Tasks
 						}
 						else
 						{
+							LastError = ex;
+							UpdateProcessState(TaskStatus.EndedWithError);
 							return;
 						}
 					}
@@ -1176,7 +1178,8 @@ namespace VD.Core.Tasks
 			}
 			finally
 			{
-				Status = TaskStatus.Prepared;
+				if (Status != TaskStatus.EndedWithError)
+					Status = TaskStatus.Prepared;
 			}
 			// Continue download with last state
 
@@ -1346,7 +1349,7 @@ namespace VD.Core.Tasks
 			{
 				// Saving without conversion happens for the ORIGINAL device, or when TryOriginal
 				// picked a first mirror of the preferred stream type.
-				bool directSave = conversionProfile != null && (conversionProfile.TargetDevice == TargetDevice.ORIGINAL
+				bool directSave = conversionProfile != null && (conversionProfile.TargetDevice == VideoConversionProfile.TargetDevices.Original
 				                                                ||
 				                                                (conversionProfile.TryOriginal && Mirrors != null &&
 				                                                 Mirrors.Count > 0 &&

@@ -274,12 +274,12 @@ namespace VD.Core.Tasks
             {
                 UpdateProcessState(TaskStatus.Converting);
                 string command;
-                string[] conversionString = ConversionProfileManager.GetConversionString(conversionProfile);
+                string[] conversionString = ConversionProfileManager.GetConversionString(conversionProfile) ?? new string[1];
                 for (int i = 0; i < conversionString.Length; i++)
                 {
                     //если конвертация в AVI, то обработку profile мы не добавляем,
                     //поэтому игнорируем возможные параметры в profile
-                    if (conversionProfile.TargetDevice != TargetDevice.NoConvert)
+                    if (conversionProfile.TargetDevice != VideoConversionProfile.TargetDevices.Original)
                     {
                         // Keeps the profile's options that follow its quoted input placeholder,
                         // including its quoted output placeholder, and substitutes them for the

@@ -40,6 +40,7 @@ namespace VD.Core.Tasks
             EndedWithError,
             Formatting,
             Burning,
+            PendingDownload,
         }
 
         private String caption;
