@@ -1,9 +1,7 @@
-using System;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
-using System.Threading;
 
 namespace VDCore.Tests
 {
@@ -11,87 +9,62 @@ namespace VDCore.Tests
     /// A small FTP server on 127.0.0.1 that serves one file (any path) in passive mode, with SIZE
     /// and REST. Each command it gets is kept in Commands.
     /// </summary>
-    internal sealed class LoopbackFtpServer : IDisposable
+    internal sealed class LoopbackFtpServer : LoopbackListener
     {
-        private readonly TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
         private readonly byte[] file;
         public readonly StringBuilder Commands = new StringBuilder();
 
         public LoopbackFtpServer(byte[] file)
         {
             this.file = file;
-            listener.Start();
-            new Thread(Serve) { IsBackground = true }.Start();
+            Start();
         }
 
-        public int Port
+        protected override void Answer(TcpClient client)
         {
-            get { return ((IPEndPoint)listener.LocalEndpoint).Port; }
-        }
-
-        private void Serve()
-        {
-            try
+            StreamReader reader = new StreamReader(client.GetStream(), Encoding.ASCII);
+            StreamWriter writer = new StreamWriter(client.GetStream(), Encoding.ASCII) { AutoFlush = true, NewLine = "\r\n" };
+            writer.WriteLine("220 ready");
+            long offset = 0;
+            TcpListener data = null;
+            for (string line = reader.ReadLine(); line != null && !line.StartsWith("QUIT"); line = reader.ReadLine())
             {
-                while (true)
+                lock (Commands)
+                    Commands.AppendLine(line);
+                string command = line.Split(' ')[0];
+                if (command == "USER")
+                    writer.WriteLine("331 password please");
+                else if (command == "PASS")
+                    writer.WriteLine("230 logged in");
+                else if (command == "PWD")
+                    writer.WriteLine("257 \"/\" is the current folder");
+                else if (command == "SIZE")
+                    writer.WriteLine("213 " + file.Length);
+                else if (command == "REST")
                 {
-                    using (TcpClient client = listener.AcceptTcpClient())
-                    {
-                        StreamReader reader = new StreamReader(client.GetStream(), Encoding.ASCII);
-                        StreamWriter writer = new StreamWriter(client.GetStream(), Encoding.ASCII) { AutoFlush = true, NewLine = "\r\n" };
-                        writer.WriteLine("220 ready");
-                        long offset = 0;
-                        TcpListener data = null;
-                        for (string line = reader.ReadLine(); line != null && !line.StartsWith("QUIT"); line = reader.ReadLine())
-                        {
-                            lock (Commands)
-                                Commands.AppendLine(line);
-                            string command = line.Split(' ')[0];
-                            if (command == "USER")
-                                writer.WriteLine("331 password please");
-                            else if (command == "PASS")
-                                writer.WriteLine("230 logged in");
-                            else if (command == "PWD")
-                                writer.WriteLine("257 \"/\" is the current folder");
-                            else if (command == "SIZE")
-                                writer.WriteLine("213 " + file.Length);
-                            else if (command == "REST")
-                            {
-                                offset = long.Parse(line.Substring(5));
-                                writer.WriteLine("350 restarting at " + offset);
-                            }
-                            else if (command == "PASV")
-                            {
-                                data = new TcpListener(IPAddress.Loopback, 0);
-                                data.Start();
-                                int port = ((IPEndPoint)data.LocalEndpoint).Port;
-                                writer.WriteLine("227 Entering Passive Mode (127,0,0,1," + port / 256 + "," + port % 256 + ")");
-                            }
-                            else if (command == "RETR")
-                            {
-                                writer.WriteLine("150 sending");
-                                using (TcpClient transfer = data.AcceptTcpClient())
-                                    transfer.GetStream().Write(file, (int)offset, file.Length - (int)offset);
-                                data.Stop();
-                                offset = 0;
-                                writer.WriteLine("226 sent");
-                            }
-                            else
-                                writer.WriteLine(command == "CWD" ? "250 ok" : "200 ok");
-                        }
-                        writer.WriteLine("221 bye");
-                    }
+                    offset = long.Parse(line.Substring(5));
+                    writer.WriteLine("350 restarting at " + offset);
                 }
+                else if (command == "PASV")
+                {
+                    data = new TcpListener(IPAddress.Loopback, 0);
+                    data.Start();
+                    int port = ((IPEndPoint)data.LocalEndpoint).Port;
+                    writer.WriteLine("227 Entering Passive Mode (127,0,0,1," + port / 256 + "," + port % 256 + ")");
+                }
+                else if (command == "RETR")
+                {
+                    writer.WriteLine("150 sending");
+                    using (TcpClient transfer = data.AcceptTcpClient())
+                        transfer.GetStream().Write(file, (int)offset, file.Length - (int)offset);
+                    data.Stop();
+                    offset = 0;
+                    writer.WriteLine("226 sent");
+                }
+                else
+                    writer.WriteLine(command == "CWD" ? "250 ok" : "200 ok");
             }
-            catch (Exception)
-            {
-                // The listener was stopped.
-            }
-        }
-
-        public void Dispose()
-        {
-            listener.Stop();
+            writer.WriteLine("221 bye");
         }
     }
 }
