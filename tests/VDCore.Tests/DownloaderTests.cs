@@ -145,6 +145,28 @@ namespace VDCore.Tests
         }
 
         [Fact]
+        public void PostIsNotAnsweredFromTheCacheWhileGetIs()
+        {
+            int requests = 0;
+            using (LoopbackServer server = new LoopbackServer((target, headers) => "answer " + System.Threading.Interlocked.Increment(ref requests)))
+            {
+                string url = "http://127.0.0.1:" + server.Port + "/login";
+                Func<string, string> fetch = postData => new Direct().GetData(new ResourceLocation(url) { UseIntegrationOptions = false, PostData = postData });
+                Assert.Equal("answer 1", fetch("user=a&password=wrong"));
+                Assert.Equal("answer 2", fetch("user=a&password=right"));
+                Assert.Equal("answer 3", fetch(null));
+                Assert.Equal("answer 3", fetch(null));
+            }
+        }
+
+        [Fact]
+        public void GubaConfigurationGivesTheUnescapedUrl()
+        {
+            VideoInfo info = new GubaVideoDownloader().ParseVideoInfo("{\"guid\":\"lucky_101234\",\"title\":\"Beware the Morgenstern\",\"url\":\"http:\\/\\/tqprod-vh.akamaihd.net\\/i\\/video\\/guba_Lucky_10.mp4\",\"cdn\":\"akama\"}");
+            Assert.Equal("http://tqprod-vh.akamaihd.net/i/video/guba_Lucky_10.mp4", info.MappedURL.URL);
+        }
+
+        [Fact]
         public void RangedStreamAsksForTheRange()
         {
             using (LoopbackServer server = new LoopbackServer((target, headers) => target + " " + TextUtil.JustAfter(headers, "Range: ", Environment.NewLine)))

@@ -300,8 +300,8 @@ namespace VD.Core.Integration
 
     public override void SyncState()
     {
-      txtUserName.Text = Username;
       txtPassword.Password = Password;
+      txtUserName.Text = Username;
     }
   }
 }

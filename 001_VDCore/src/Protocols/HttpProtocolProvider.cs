@@ -73,8 +73,9 @@ namespace VD.Core.Protocols
 		{
 			logger.Trace("GetPageData rl={0}", rl.URL);
 			// The cache is keyed by the raw URL, not the normalized one, and an empty cached value
-			// counts as a miss.
-			string result = HttpRequestCache.Instance.Get(rl.URL);
+			// counts as a miss. A request with post data is neither answered from it nor stored.
+			bool isPost = rl.PostDataRequest != null || !string.IsNullOrEmpty(rl.PostData);
+			string result = isPost ? null : HttpRequestCache.Instance.Get(rl.URL);
 			if (string.IsNullOrEmpty(result)) {
 				string contentType;
 				Stream stream = CreateStream(rl, 0, 0, out contentType);
@@ -96,7 +97,9 @@ namespace VD.Core.Protocols
 				// Empty content is never cached; it raises instead, which also covers a failed
 				// request, because CreateStream then returns an empty MemoryStream.
 				if (!string.IsNullOrEmpty(result)) {
-					HttpRequestCache.Instance.Add(rl.URL, result);
+					if (!isPost) {
+						HttpRequestCache.Instance.Add(rl.URL, result);
+					}
 				} else {
 					throw new TelmeLinException(String.Format(LocExtension.GetString("UnableToGetDataFrom"), rl.URL));
 				}

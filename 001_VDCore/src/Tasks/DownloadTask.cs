@@ -1170,7 +1170,7 @@ namespace VD.Core.Tasks
 						else
 						{
 							LastError = ex;
-							UpdateProcessState(TaskStatus.EndedWithError);
+							Status = TaskStatus.EndedWithError;
 							return;
 						}
 					}

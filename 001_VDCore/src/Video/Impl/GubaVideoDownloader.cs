@@ -99,7 +99,7 @@ namespace VD.Core.Video.Impl
 			{
 				MappedURL	=	new ResourceLocation(TextUtil.JustAfter(infoContent,
 				                                                   "\"url\":\"",
-				                                        			"\""))
+				                                        			"\"").Replace("\\/","/"))
 			};
 		}
 
