@@ -1,10 +1,28 @@
+using System.Windows;
+using System.Windows.Controls;
+
 namespace VD.Core.Integration
 {
     /// <summary>
     /// The YouTube account the video search signs in with.
     /// </summary>
-    public class YouTubeIntegrationOption : CommonIntegrationOption
+    public partial class YouTubeIntegrationOption : CommonIntegrationOption
     {
+        public YouTubeIntegrationOption()
+        {
+            InitializeComponent();
+        }
+
+        private void txtUserName_TextChanged(object sender, TextChangedEventArgs e)
+        {
+            Username = txtUserName.Text;
+        }
+
+        private void txtPassword_PasswordChanged(object sender, RoutedEventArgs e)
+        {
+            Password = txtPassword.Password;
+        }
+
         public string Username
         {
             get
@@ -39,6 +57,17 @@ namespace VD.Core.Integration
         public bool IsAuthorizable
         {
             get { return !string.IsNullOrEmpty(Username) && !string.IsNullOrEmpty(Password); }
+        }
+
+        public override string IntegrationName
+        {
+            get { return "YouTube integration"; }
+        }
+
+        public override void SyncState()
+        {
+            txtPassword.Password = Password;
+            txtUserName.Text = Username;
         }
     }
 }
