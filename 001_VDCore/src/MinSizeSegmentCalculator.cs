@@ -26,7 +26,7 @@ namespace VD.Core
             long lastByte = remoteFileInfo.FileSize - 1;
             while (currSegEnd < lastByte)
             {
-                currSegEnd = currSegEnd + calculatedSegmentSize - 1;
+                currSegEnd = currSegStart + calculatedSegmentSize - 1;
                 // A tail shorter than minSegmentSize is folded into this segment. With FileSize
                 // 1000, two segments and a minimum of 300, this gives [0,499] and [500,999].
                 if (currSegEnd >= lastByte || (lastByte - currSegEnd) < minSegmentSize)

@@ -112,8 +112,8 @@ namespace VD.Core.Tasks
             else
                 if (e.OldItems != null)
             {
-                // Removals and moves renumber the whole list from 1 in collection order, which
-                // also drops any custom order made by ChangeTaskPriority.
+                // Removals and moves renumber the whole list from 1 in priority order, which
+                // keeps any custom order made by ChangeTaskPriority.
                 EnumerateAllTasks();
             }
 
@@ -134,7 +134,7 @@ namespace VD.Core.Tasks
             logger.Trace("EnumerateAllTasks");
 
             int priorityIndex = 1;
-            foreach (Task item in tasks)
+            foreach (Task item in tasks.OrderBy(t => t.PriorityIndex))
             {
                 item.PriorityIndex = priorityIndex++;
             }
@@ -613,12 +613,12 @@ namespace VD.Core.Tasks
                     }
                     else
                     {
-                        filePath = Path.GetTempFileName();
+                        filePath = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
                     }
                 }
                 else
                 {
-                    filePath = Path.GetTempFileName();
+                    filePath = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
                 }
 
                 filePath = filePath + @"." + conversionProfile.FileFormat;
@@ -642,7 +642,10 @@ namespace VD.Core.Tasks
             Task task = new BurningTask(files, discTitle, dvdDevice, targetImageFile, videoFormat);
             task.TaskStatusChanged += TaskStatusChanged;
 
-            tasks.Add(task);
+            lock (tasks)
+            {
+                tasks.Add(task);
+            }
 
             LogManager.Instance.Add(new LogItem { Type = LogItemType.UserOperation, Description = string.Format(LocExtension.GetString("BurningAddedEvent"), discTitle), Occured = DateTime.Now });
 
@@ -664,7 +667,10 @@ namespace VD.Core.Tasks
             Task task = new DownloadTask(pageURL, localFile, segments, conversionProfile);
             task.TaskStatusChanged += TaskStatusChanged;
 
-            tasks.Add(task);
+            lock (tasks)
+            {
+                tasks.Add(task);
+            }
 
             LogManager.Instance.Add(new LogItem { Type = LogItemType.UserOperation, Description = string.Format(LocExtension.GetString("DownloadAddedEvent"), task.Caption, localFile), Occured = DateTime.Now });
 
@@ -715,7 +721,10 @@ namespace VD.Core.Tasks
             foreach (string url in urls)
             {
                 Guid guid = AddDownloadTask(url, taskDownloadsPath, originalProfile);
-                downloadTasks.Add(guid);
+                if (guid != Guid.Empty)
+                {
+                    downloadTasks.Add(guid);
+                }
 
                 if (newTaskCreatedNotificator != null)
                 {
@@ -773,7 +782,10 @@ namespace VD.Core.Tasks
                 Task task = new DownloadsMergeTask(downloadTasks, localFile, conversionProfile);
                 task.TaskStatusChanged += TaskStatusChanged;
 
-                tasks.Add(task);
+                lock (tasks)
+                {
+                    tasks.Add(task);
+                }
 
                 LogManager.Instance.Add(new LogItem { Type = LogItemType.UserOperation, Description = string.Format(LocExtension.GetString("TaskAddedEvent"), task.Caption), Occured = DateTime.Now });
 
@@ -811,7 +823,10 @@ namespace VD.Core.Tasks
             // The int.MaxValue written here is replaced by EnumerateNewTasks once the Add raises
             // CollectionChanged, so the conversion task ends up with an ordinary index.
             task.PriorityIndex = int.MaxValue;
-            tasks.Add(task);
+            lock (tasks)
+            {
+                tasks.Add(task);
+            }
 
             LogManager.Instance.Add(new LogItem { Type = LogItemType.UserOperation, Description = string.Format(LocExtension.GetString("TaskAddedEvent"), task.Caption), Occured = DateTime.Now });
 
@@ -1063,7 +1078,10 @@ namespace VD.Core.Tasks
                 }
 
                 // Remove raises CollectionChanged, which renumbers all remaining tasks from 1.
-                tasks.Remove(task);
+                lock (tasks)
+                {
+                    tasks.Remove(task);
+                }
                 task.Dispose();
             }
             catch (Exception ex)
