@@ -350,7 +350,7 @@ namespace VD.Core.Tasks
 
                                     // After a cancel the process is already disposed, so waiting
                                     // and the exit code check are skipped.
-                                    if (!backgroundWorker.CancellationPending)
+                                    if (!e.Cancel)
                                     {
                                         conversionProcess.WaitForExit();
                                         // A nonzero exit code fails the task with the full encoder
@@ -383,6 +383,7 @@ namespace VD.Core.Tasks
                                                 e.Result = ex;
                                             }
                                         }
+                                        conversionProcess.Dispose();
                                     }
                                 }
                                 catch (Exception excc)
@@ -441,8 +442,15 @@ namespace VD.Core.Tasks
             else
             {
                 // Overwrites an existing target.
-                System.IO.File.Copy(OriginalFile, this.SpecifiedTargetFile, true);
-                e.Result = Task.TaskStatus.Ended;
+                try
+                {
+                    System.IO.File.Copy(OriginalFile, this.SpecifiedTargetFile, true);
+                    e.Result = Task.TaskStatus.Ended;
+                }
+                catch (Exception ex)
+                {
+                    e.Result = ex;
+                }
             }
         }
 
@@ -529,7 +537,7 @@ namespace VD.Core.Tasks
         {
             logger.Trace("Dispose");
             // Temporary files are collected first. Killing an encoder that has exited or was
-            // disposed throws, and the error is ignored.
+            // disposed throws, and the error is ignored; only a killed encoder cancels the task.
             CollectGarbage();
             if (this.conversionProcess != null)
             {
@@ -537,12 +545,12 @@ namespace VD.Core.Tasks
                 {
                     conversionProcess.Kill();
                     conversionProcess.Dispose();
+                    this.Status = Task.TaskStatus.Canceled;
                 }
                 catch
                 {
 
                 }
-                this.Status = Task.TaskStatus.Canceled;
             }
         }
 

@@ -1142,6 +1142,8 @@ namespace VD.Core.Tasks
                             // pause, since the bytes already on disk only fit that file.
                             for (int i = 0; i < Mirrors.Count && (remNfo == null || (remNfo != null && remNfo.FileSize != ExpectedFileSize)); i++)
                             {
+                                if (inputStream != null)
+                                    inputStream.Dispose();
                                 remNfo = defaultDownloadProvider.GetRemoteResource(this.MirrorSelector.GetNextResourceLocation(), out inputStream);
                             }
                             // When no mirror matches the earlier size, the saved bytes are dropped
@@ -1149,6 +1151,8 @@ namespace VD.Core.Tasks
                             if (remNfo == null || remNfo.FileSize != ExpectedFileSize)
                             {
                                 preDownloadedBytes = 0;
+                                if (inputStream != null)
+                                    inputStream.Dispose();
                                 remNfo = defaultDownloadProvider.GetRemoteResource(this.MirrorSelector.GetNextResourceLocation(), out inputStream);
                             }
 						}
@@ -1637,6 +1641,10 @@ namespace VD.Core.Tasks
                         infoSegment.State = SegmentState.Error;
                         throw new TelmeLinException(WPFLocalization.LocExtension.GetString("RTMPDownloadFailed"), ex);
                     }
+                }
+                finally
+                {
+                    downloadProcess.Dispose();
                 }
             }
         }

@@ -30,11 +30,9 @@ namespace VD.Core.Tasks
         private static string COMMAND_GET_VIDEO = "-y -i \"{0}\" -an -r 30 -f yuv4mpegpipe {1} \"{2}\"";
         private static string SIZE = "-s {0}x{1}";
         /// <summary>
-        /// {2} is inserted unquoted, so a video temp path containing spaces would split the
-        /// argument. Slot {1} is replaced before formatting to inject profile options or the -qmax
-        /// setting.
+        /// Slot {1} is replaced before formatting to inject profile options or the -qmax setting.
         /// </summary>
-        private static string COMMAND_GET_RESULT = "-y -f u16le -acodec pcm_s16le -ac 2 -ar 44100 -i \"{0}\" -r 30 -f yuv4mpegpipe -i {2} \"{1}\"";
+        private static string COMMAND_GET_RESULT = "-y -f u16le -acodec pcm_s16le -ac 2 -ar 44100 -i \"{0}\" -r 30 -f yuv4mpegpipe -i \"{2}\" \"{1}\"";
         private static string FILE_EXTENSION_VIDEOSTREAM = ".v";
         private static string FILE_EXTENSION_AUDIOSTREAM = ".a";
         /// <summary>
@@ -186,9 +184,9 @@ namespace VD.Core.Tasks
                         GetResult(resVideo, resAudio);
                         ResultFile = SpecifiedTargetFile;
                     }
-                    // Runs even after a cancel, so a canceled merge is still marked Ended.
+                    // Runs even after a cancel, which marks the merge Canceled.
                     UpdateSize();
-                    UpdateProcessState(TaskStatus.Ended);
+                    UpdateProcessState(canceled ? TaskStatus.Canceled : TaskStatus.Ended);
                 }
                 if (Status == TaskStatus.Pausing)
                 {
@@ -406,12 +404,12 @@ namespace VD.Core.Tasks
         {
             logger.Trace("SearchInStream");
             var buff = new byte[SMALL_BUFFER_SIZE];
-            int read;
+            int read = 0;
             //assume keyPhrase will be in one buffer
             long position = -1;
             int allReaded = 0;
             long oldPosition = stream.Position;
-            while ((read = stream.Read(buff, 0, buff.Length)) > 0 && position < 0)
+            while (position < 0 && (read = stream.Read(buff, 0, buff.Length)) > 0)
             {
                 string text = System.Text.Encoding.ASCII.GetString(buff, 0, read);
                 position = text.IndexOf(keyPhrase);
