@@ -81,7 +81,7 @@ namespace TelmeLin.UI
             IList<FeedItemInfo> results = (IList<FeedItemInfo>)e.Result;
                                   
             // RunWorkerCompleted normally arrives on the UI thread. Going through the Dispatcher
-            // still keeps Fill on the UI thread when the worker was started from the timer thread.
+            // keeps Fill on the UI thread in any case.
             // Fill receives only this run's items, with false as its second argument.
             this.Dispatcher.BeginInvoke(new Action( () => {
               itemsExplorer.Fill(results.Cast<MovieInfo>().ToList(),false);
@@ -127,8 +127,11 @@ namespace TelmeLin.UI
               // The feed is read again from its URL here. The data fetched by the provider above
               // is not used by the parser. DTDs are parsed but never resolved, because XmlResolver
               // is null.
-              XmlReader reader = XmlReader.Create(feedDescription.Location.URL, settings);
-              XDocument infoXML = XDocument.Load(reader);
+              XDocument infoXML;
+              using (XmlReader reader = XmlReader.Create(feedDescription.Location.URL, settings))
+              {
+                infoXML = XDocument.Load(reader);
+              }
               ParseRss(feedDescription, infoXML, results, feedDescription.ConversionProfileIdentity, feedDescription.AutoDownload);
 
               // The stamp is taken after parsing, and only when this feed was read without an
@@ -168,12 +171,12 @@ namespace TelmeLin.UI
         }
 
         /// <summary>
-        /// Elapsed fires on a thread-pool thread. The IsBusy check in UpdatePanelData prevents
-        /// overlapping runs.
+        /// Elapsed fires on a thread-pool thread, so the run is started on the UI thread, where the
+        /// IsBusy check in UpdatePanelData prevents overlapping runs.
         /// </summary>
         private void updateTimer_Elapsed(object sender, System.Timers.ElapsedEventArgs e)
         {
-            UpdatePanelData();
+            this.Dispatcher.BeginInvoke(new Action(UpdatePanelData));
         }
 
         void RssPanel_IsVisibleChanged(object sender, DependencyPropertyChangedEventArgs e)

@@ -119,8 +119,7 @@ namespace VDCore.Tests
         }
 
         /// <summary>
-        /// Reads its element the way CommonIntegrationOption does: the reader is left on the end
-        /// element.
+        /// Reads its element with a single call, so the reader is left on the end element.
         /// </summary>
         public class ShortReadOption : IXmlSerializable
         {

@@ -94,12 +94,18 @@ namespace VD.Core.Integration
 
             try
             {
-                // The encrypted payload is read into a fixed 16384-byte buffer, so only up to that
-                // many bytes are read from the element.
+                // The encrypted payload is read in chunks until the element ends; the buffer
+                // doubles whenever it is full, so a payload of any size is read whole.
                 byte[] encrBytes = new byte[16384];
-                int encrBytesLength = reader.ReadElementContentAsBinHex(encrBytes, 0, encrBytes.Length);
+                int encrBytesLength = 0, read;
+                while ((read = reader.ReadElementContentAsBinHex(encrBytes, encrBytesLength, encrBytes.Length - encrBytesLength)) > 0)
+                {
+                    encrBytesLength += read;
+                    if (encrBytesLength == encrBytes.Length)
+                        Array.Resize(ref encrBytes, encrBytes.Length * 2);
+                }
                 // An empty element leaves the current settings untouched. Any failure below is
-                // only traced, which also keeps the previous settings.
+                // reported and keeps the previous settings.
                 if (encrBytesLength > 0)
                 {
                     EncryptionHelper enc = new EncryptionHelper();
@@ -121,6 +127,13 @@ namespace VD.Core.Integration
             catch (Exception e)
             {
                 logger.TraceException("ReadXml", e);
+                ErrorManagement.LogManager.Instance.Add(new LogItem
+                {
+                    Type = LogItemType.Critical,
+                    Exception = e,
+                    Occured = DateTime.Now,
+                    Description = "Read integration options error"
+                });
             }
         }
 
@@ -138,13 +151,13 @@ namespace VD.Core.Integration
                 ms.Flush();
                 MemoryStream encr = new MemoryStream();
                 // GetBuffer returns the whole internal buffer, including unused capacity past the
-                // serialized XML, and all of it is encrypted.
+                // serialized XML, so only its first ms.Length bytes are encrypted.
                 byte[] ar = ms.GetBuffer();
-                enc.Encrypt(ar, ar.Length, encr);
-                // Trailing zero bytes of the encrypted buffer are dropped before writing. This
-                // trims unused MemoryStream capacity, but it would also cut real ciphertext that
-                // happens to end in zeros.
-                writer.WriteBinHex(encr.GetBuffer(), 0, GetByteArrayLength(encr.GetBuffer()));
+                enc.Encrypt(ar, ms.Length, encr);
+                // The whole ciphertext is written. ToArray holds exactly the written bytes, and it
+                // still works after Encrypt has closed encr.
+                byte[] encrBytes = encr.ToArray();
+                writer.WriteBinHex(encrBytes, 0, encrBytes.Length);
             }
             catch (Exception exc)
             {

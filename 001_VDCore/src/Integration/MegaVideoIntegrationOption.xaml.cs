@@ -28,9 +28,9 @@ namespace VD.Core.Integration
     {
       logger.Trace("MegaVideoIntegrationOption");
       InitializeComponent();
-      txtUserName.TextChanged += new TextChangedEventHandler(txtPassword_PasswordChanged);
+      txtUserName.TextChanged += new TextChangedEventHandler(txtUserName_LostFocus);
       txtUserName.LostFocus += new RoutedEventHandler(txtUserName_LostFocus);
-      txtPassword.KeyDown += new KeyEventHandler(txtPassword_PasswordChanged);
+      txtPassword.PasswordChanged += new RoutedEventHandler(txtPassword_PasswordChanged);
       txtPassword.LostFocus += new RoutedEventHandler(txtPassword_LostFocus);
       CookieContainerChanged += new EventHandler(MegaVideoIntegrationOption_CookieContainerChanged);
       txtConnectionStatus.Text = ConnectionStatusString;
@@ -295,7 +295,7 @@ namespace VD.Core.Integration
         LogIn();
       }
 
-      return LocalCookieContainer.GetCookieHeader(new Uri(url));
+      return LocalCookieContainer != null ? LocalCookieContainer.GetCookieHeader(new Uri(url)) : string.Empty;
     }
 
     public override void SyncState()

@@ -566,8 +566,8 @@ namespace VD.Core
             }
             set 
             {
-                CreateRequiredDir(defaultDirectory);
                 defaultDirectory = value;
+                CreateRequiredDir(defaultDirectory);
             }
         }
 
@@ -769,6 +769,7 @@ namespace VD.Core
             RegistryKey Key = Registry.CurrentUser;
             Key = Key.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Explorer\Shell Folders");
             string path = Key.GetValue(folderName, defaultValue) as string;
+            Key.Close();
             if (string.IsNullOrEmpty(path))
                 return null;
             return path;
@@ -797,7 +798,7 @@ namespace VD.Core
                 using (FileStream fs = new FileStream(ConfigLocation, FileMode.Create))
                 {
                     XmlSerializer serializer = new XmlSerializer(typeof(ApplicationSettings));
-                    serializer.Serialize(fs, instance);
+                    serializer.Serialize(fs, this);
                 }
                 OnSaved();
                 VD.Core.Feeds.FeedsManager.Instance.Save();
