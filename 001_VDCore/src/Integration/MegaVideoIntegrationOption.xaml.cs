@@ -252,8 +252,17 @@ namespace VD.Core.Integration
       requestor.LocalHttpCookieContainer = LocalCookieContainer; 
       ResourceLocation location = new ResourceLocation("http://megavideo.com/?c=login");
       location.PostData = string.Format(LOGIN_DATA_TEMPLATE, HttpUtility.UrlEncode(Username), HttpUtility.UrlEncode(Password));
-      string pageData = requestor.GetData(location);
-      bool isSuccessfullyLogged = !pageData.Contains("<input type=\"password\"");
+      bool isSuccessfullyLogged = false;
+      try
+      {
+        string pageData = requestor.GetData(location);
+        isSuccessfullyLogged = !pageData.Contains("<input type=\"password\"");
+      }
+      catch (Exception ex)
+      {
+        logger.TraceException("LogIn", ex);
+      }
+
       if (!isSuccessfullyLogged)
       {
         LocalCookieContainer = null;
