@@ -28,9 +28,9 @@ namespace VD.Core.Integration
     {
       logger.Trace("MegaVideoIntegrationOption");
       InitializeComponent();
-      txtUserName.TextChanged += new TextChangedEventHandler(txtPassword_PasswordChanged);
+      txtUserName.TextChanged += new TextChangedEventHandler(txtUserName_LostFocus);
       txtUserName.LostFocus += new RoutedEventHandler(txtUserName_LostFocus);
-      txtPassword.KeyDown += new KeyEventHandler(txtPassword_PasswordChanged);
+      txtPassword.PasswordChanged += new RoutedEventHandler(txtPassword_PasswordChanged);
       txtPassword.LostFocus += new RoutedEventHandler(txtPassword_LostFocus);
       CookieContainerChanged += new EventHandler(MegaVideoIntegrationOption_CookieContainerChanged);
       txtConnectionStatus.Text = ConnectionStatusString;
@@ -252,8 +252,17 @@ namespace VD.Core.Integration
       requestor.LocalHttpCookieContainer = LocalCookieContainer; 
       ResourceLocation location = new ResourceLocation("http://megavideo.com/?c=login");
       location.PostData = string.Format(LOGIN_DATA_TEMPLATE, HttpUtility.UrlEncode(Username), HttpUtility.UrlEncode(Password));
-      string pageData = requestor.GetData(location);
-      bool isSuccessfullyLogged = !pageData.Contains("<input type=\"password\"");
+      bool isSuccessfullyLogged = false;
+      try
+      {
+        string pageData = requestor.GetData(location);
+        isSuccessfullyLogged = !pageData.Contains("<input type=\"password\"");
+      }
+      catch (Exception ex)
+      {
+        logger.TraceException("LogIn", ex);
+      }
+
       if (!isSuccessfullyLogged)
       {
         LocalCookieContainer = null;
@@ -295,7 +304,7 @@ namespace VD.Core.Integration
         LogIn();
       }
 
-      return LocalCookieContainer.GetCookieHeader(new Uri(url));
+      return LocalCookieContainer != null ? LocalCookieContainer.GetCookieHeader(new Uri(url)) : string.Empty;
     }
 
     public override void SyncState()
