@@ -25,7 +25,9 @@ namespace VDCore.Tests
             { "http://www.youtube.com/get_video_info?video_id=Clip12345", "status=ok&fmt_url_map="
                 + Uri.EscapeDataString(string.Join(",", new[] { 5, 18, 22, 13, 34, 35, 6, 17, 37 }.Select(itag => itag + "|http://v.example/" + itag)))
                 + "&title=Clip+One&length=10" },
-            { "http://proxytest.example/proxy", "1" }
+            { "http://proxytest.example/proxy", "1" },
+            { "http://pub.tvigle.ru/xml/index.php?prt=tv7&id=4242&mode=s", "<video videoLink=\"http://cdn.dailymotion.example/Sunset_HQ.flv\" />" },
+            { "http://static.dailymotion.example/artist.js", "var artist;" }
         };
 
         private static LoopbackServer Proxy()
@@ -73,6 +75,21 @@ namespace VDCore.Tests
             public ResourceLocation Resolve(string url, string page, out string title, out ResourceLocation[] mirrors)
             {
                 return ResolveVideoURL(url, page, out title, out mirrors);
+            }
+        }
+
+        private class DailyMotion : DailyMotionDownloader
+        {
+            public int Port;
+            protected override void SetProxy(WebRequest request) { ThroughProxy(request, Port); }
+            public override HttpWebRequest CreateRequest(ResourceLocation rl, long initialPosition, long endPosition)
+            {
+                rl.UseIntegrationOptions = false;
+                return base.CreateRequest(rl, initialPosition, endPosition);
+            }
+            public ResourceLocation Resolve(string url, string page, out string title)
+            {
+                return ResolveVideoURL(url, page, out title);
             }
         }
 
@@ -142,6 +159,26 @@ namespace VDCore.Tests
                     mirrors.OrderByDescending(m => m.VideoStreamQuality).Select(m => int.Parse(m.URL.Substring("http://v.example/".Length))));
                 Assert.Equal(VideoStreamTypes.MP4, mirrors.Single(m => m.URL.EndsWith("/22")).StreamType);
             }
+        }
+
+        [Fact]
+        public void EmbeddedPlayerInfoKeepsTheCaseOfTheVideoLink()
+        {
+            using (LoopbackServer proxy = Proxy())
+            {
+                string title;
+                ResourceLocation video = new DailyMotion { Port = proxy.Port }.Resolve("http://www.dailymotion.com/video/x4242_sunset",
+                    "<title>Dailymotion - Sunset</title><embed src=\"http://www.dailymotion.example/swf?prt=tv7&id=4242&modes=sd\"></embed>"
+                    + "<script type=\\\"text/javascript\\\" src=\\\"http://static.dailymotion.example/artist.js\\\"></script>", out title);
+                Assert.Equal("http://cdn.dailymotion.example/Sunset_HQ.flv", video.URL);
+            }
+        }
+
+        [Fact]
+        public void YoukuPageAddressKeepsItsHtmlSuffix()
+        {
+            Assert.Equal("http://v.youku.com/v_show/id_XMjQ0Njg2ODc2.html",
+                new YoukuVideoDownloader().NormalizeURL(new ResourceLocation("http://v.youku.com/v_show/id_XMjQ0Njg2ODc2.html")).URL);
         }
 
         [Fact]

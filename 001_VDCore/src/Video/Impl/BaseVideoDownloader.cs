@@ -77,7 +77,8 @@ namespace VD.Core.Video.Impl
 			else
 			{
 				// A cache hit skips the network entirely; the cached stream URL is also the only
-				// mirror, and mappedUrl is not set on this path.
+				// mirror, and mappedUrl is cleared so no earlier video's mapping is left.
+				this.mappedUrl = null;
 				InitialResourceInfo info = new InitialResourceInfo
 				{
 					MappedUrl = new ResourceLocation(cacheItem.VideoFileURL, cacheItem.QualityIndex),

@@ -163,9 +163,9 @@ namespace VD.Core.Video.Impl
               builder.AppendFormat("&mode={0}", modes.Substring(0, 1));
             }
 
-            string dataResource = this.GetData(new ResourceLocation(builder.ToString())).ToLower();
+            string dataResource = this.GetData(new ResourceLocation(builder.ToString()));
 
-            string videoResource = TextUtil.JustAfter(dataResource, "videolink=\"", "\"");
+            string videoResource = Regex.Match(dataResource, "videolink=\"(?<link>[^\"]*)\"", RegexOptions.IgnoreCase).Groups["link"].Value;
             if (videoResource != null)
             {
               videoSrc = videoResource;
@@ -197,7 +197,8 @@ namespace VD.Core.Video.Impl
       }
 
       string artist = TextUtil.JustAfter(pageData, "type=\\\"text/javascript\\\" src=\\\"", "\\\"");
-      GetData(new ResourceLocation(artist));
+      if (!string.IsNullOrEmpty(artist))
+        GetData(new ResourceLocation(artist));
 
       mirrors = mirrorsList.Count > 0 ? mirrorsList.ToArray() : null;
 

@@ -58,6 +58,7 @@ namespace VD.Core.Video.Impl
                 WebResponse response = request.GetResponse();
 
                 Uri responseURL = response.ResponseUri;
+                response.Close();
 
                 string info = TextUtil.JustAfter(responseURL.AbsoluteUri.ToLower(), "config_url=", "&");
 
@@ -112,6 +113,8 @@ namespace VD.Core.Video.Impl
 
             IList<RtmpResourceLocation> mirrorList = new List<RtmpResourceLocation>();
 
+            int maxBitrate = 0;
+
             foreach (Match regexMatch in mc)
             {
                 string rendition = regexMatch.Value;
@@ -121,8 +124,6 @@ namespace VD.Core.Video.Impl
                 int width = int.Parse(TextUtil.JustAfter(rendition, "width=\"", "\""));
 
                 int bitrate = int.Parse(TextUtil.JustAfter(rendition, "bitrate=\"", "\""));
-
-                int maxBitrate = 0;
 
                 // Renditions under 640 px wide get 1 and fall back to the player URL when the
                 // config has no URL; up to 1280 px they get 100, wider ones 1000.
@@ -135,6 +136,7 @@ namespace VD.Core.Video.Impl
                     if (bitrate > maxBitrate)
                     {
                         mainRtmp = resourceLocation;
+                        maxBitrate = bitrate;
                     }
                 }
                 else if (width <= 1280)  //640 pix an higher

@@ -83,9 +83,10 @@ namespace VD.Core.Video.Impl
             // fetched.
             readSettings.ProhibitDtd = false;
             readSettings.XmlResolver = null;
-            XmlReader xmlReader = XmlReader.Create(infoURL.URL, readSettings);
-
-            return ParseInfo(xmlReader);
+            using (XmlReader xmlReader = XmlReader.Create(infoURL.URL, readSettings))
+            {
+                return ParseInfo(xmlReader);
+            }
         }
 
         VideoInfo ParseInfo(XmlReader xmlReader)

@@ -130,9 +130,10 @@ namespace VD.Core.Video.Impl {
             // The body is read as UTF-8 whatever the response headers declare.
             WebRequest wreq = WebRequest.Create(infoURL.URL);
 
-            WebResponse wres = wreq.GetResponse();
-            System.IO.StreamReader streamRdr = new System.IO.StreamReader(wres.GetResponseStream(), Encoding.UTF8);
-            return ParseVideoInfo(streamRdr.ReadToEnd());
+            using (WebResponse wres = wreq.GetResponse())
+            using (System.IO.StreamReader streamRdr = new System.IO.StreamReader(wres.GetResponseStream(), Encoding.UTF8)) {
+                return ParseVideoInfo(streamRdr.ReadToEnd());
+            }
         }
 
         #endregion

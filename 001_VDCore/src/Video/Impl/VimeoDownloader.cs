@@ -63,13 +63,16 @@ namespace VD.Core.Video.Impl
 				loaderURL = "http://vimeo.com" + loaderURL;
 
 				WebRequest request = WebRequest.Create(loaderURL);
-				WebResponse response = request.GetResponse();
-				StreamReader sourceReader = new StreamReader(response.GetResponseStream(), Encoding.UTF8);
-				XmlTextReader xmlReader = new XmlTextReader(sourceReader);
-				// A null resolver keeps the reader from fetching external DTDs or entities named
-				// in the response.
-				xmlReader.XmlResolver = null;
-				XElement loaded = XElement.Load(xmlReader);
+				XElement loaded;
+				using (WebResponse response = request.GetResponse())
+				using (StreamReader sourceReader = new StreamReader(response.GetResponseStream(), Encoding.UTF8))
+				using (XmlTextReader xmlReader = new XmlTextReader(sourceReader))
+				{
+					// A null resolver keeps the reader from fetching external DTDs or entities named
+					// in the response.
+					xmlReader.XmlResolver = null;
+					loaded = XElement.Load(xmlReader);
+				}
 				XElement info = XElement.Parse(loaded.ToString());
 				var request_signature = info.Element("request_signature").Value;
 				var request_signature_expires = info.Element("request_signature_expires").Value;

@@ -19,10 +19,10 @@ namespace VD.Core.Video.Impl
 
 
 		/// <summary>
-		/// Greedy title group: with several h1 elements on the page, the match runs to the last
-		/// closing tag.
+		/// Lazy title group: with several h1 elements on the page, the match ends at the first
+		/// closing tag after the title heading.
 		/// </summary>
-		public const string TitlePattern = @"<h1 id=""vidTitle_[0-9]*""(\w|[^>])*>(?<title>[\w\s\W]*)</h1>";
+		public const string TitlePattern = @"<h1 id=""vidTitle_[0-9]*""(\w|[^>])*>(?<title>[\w\s\W]*?)</h1>";
 
 		protected override ResourceLocation ResolveVideoURL(string url, string pageData, out string videoTitle)
 		{
@@ -39,11 +39,14 @@ namespace VD.Core.Video.Impl
 			String strUrl = "http://cosmos.bcst.yahoo.com//up/yep/process/getPlaylistFOP.php?node_id=" + videoID;
 
 			var req = System.Net.WebRequest.Create(strUrl);
-			var resp = req.GetResponse();
-			var sr = new System.IO.StreamReader(resp.GetResponseStream(), System.Text.Encoding.UTF8);
-
-			XmlTextReader xmlR = new XmlTextReader(sr);
-			XElement xml = XElement.Load(xmlR);
+			XElement xml;
+			using (var resp = req.GetResponse())
+			using (var sr = new System.IO.StreamReader(resp.GetResponseStream(), System.Text.Encoding.UTF8))
+			using (XmlTextReader xmlR = new XmlTextReader(sr))
+			{
+				xmlR.XmlResolver = null;
+				xml = XElement.Load(xmlR);
+			}
 			XElement data = XElement.Parse(xml.ToString());
 
 			string start = string.Empty, finish = string.Empty;

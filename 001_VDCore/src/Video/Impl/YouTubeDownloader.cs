@@ -326,7 +326,7 @@ namespace VD.Core.Video.Impl {
          *   FMT substitutions
          * http://forum.doom9.org/showthread.php?t=137026 */
         private static int FmtDecode(int fmtIndex, out VideoStreamTypes streamType) {
-            // Unlisted itags, including 36, fall to the default: quality 1 with FLV type.
+            // Unlisted itags fall to the default: quality 1 with FLV type.
             int newType;
             switch (fmtIndex) {
                 case 0:
@@ -370,7 +370,10 @@ namespace VD.Core.Video.Impl {
                     newType = (int)VideoResolutions.Mp4_Max; //mp4		original resolution -> 3072x4096
                     streamType = VideoStreamTypes.MP4;
                     break;
-                case 36: //3gp		320x240
+                case 36:
+                    newType = 3; //3gp		320x240
+                    streamType = VideoStreamTypes.ThreeGP;
+                    break;
                 default:
                    newType = 1;
                    streamType = VideoStreamTypes.FLV;

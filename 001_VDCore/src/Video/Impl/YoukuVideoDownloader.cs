@@ -63,7 +63,7 @@ namespace VD.Core.Video.Impl
             {
                 // Rebuilds a canonical page address from the captured id, so that different URL
                 // forms of one video resolve alike.
-                return new ResourceLocation(YOUKU_URL_PREFIX + match.Groups[1].Value);
+                return new ResourceLocation(YOUKU_URL_PREFIX + match.Groups[1].Value + ".html");
             }
             return base.NormalizeURL(location);
         }
