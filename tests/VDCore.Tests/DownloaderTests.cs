@@ -180,6 +180,24 @@ namespace VDCore.Tests
                 Assert.Equal("/file.flv bytes=100-199", fetch(100, 199));
                 Assert.Equal("/file.flv bytes=100-", fetch(100, 0));
                 Assert.Equal("/file.flv ", fetch(0, 0));
+                Assert.Equal("/file.flv bytes=3000000000-3000000099", fetch(3000000000, 3000000099));
+            }
+        }
+
+        [Fact]
+        public void PostSendsTheHeadersAndCookiesOfTheLocation()
+        {
+            using (LoopbackServer server = new LoopbackServer((target, headers) => TextUtil.JustAfter(headers, "X-Clip: ", Environment.NewLine) + " " + TextUtil.JustAfter(headers, "Cookie: ", Environment.NewLine)))
+            {
+                ResourceLocation page = new ResourceLocation("http://127.0.0.1:" + server.Port + "/watch") { UseIntegrationOptions = false, PostData = "id=5551" };
+                page.Headers.Add("X-Clip", "5551");
+                page.Cookies.Add(new Cookie("session", "s1"));
+                using (StreamReader reader = new StreamReader(new Direct().CreateStream(page, 0, 0)))
+                    Assert.Equal("5551 session=s1", reader.ReadToEnd());
+                Stream stream;
+                new Direct().GetRemoteResource(page, out stream);
+                using (StreamReader reader = new StreamReader(stream))
+                    Assert.Equal("5551 session=s1", reader.ReadToEnd());
             }
         }
 

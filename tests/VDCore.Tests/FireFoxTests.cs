@@ -51,5 +51,21 @@ namespace VDCore.Tests
 
             Assert.Equal("new.example:8080", browser.ProxySettings.HTTPProxy.ToString());
         }
+
+        [Fact]
+        public void EachSchemeIsWrittenWithItsOwnProxy()
+        {
+            WriteProfile("user_pref(\"network.proxy.type\", 0);\n");
+            FireFox browser = new FireFox();
+
+            browser.ProxySettings = new ProxySettings { HTTPProxy = new ProxyServerDescription("web.example:8080"), FTPProxy = new ProxyServerDescription("files.example:2121"),
+                SecureProxy = new ProxyServerDescription("secure.example:8443"), SocksProxy = new ProxyServerDescription("socks.example:1080") };
+
+            ProxySettings settings = browser.ProxySettings;
+            Assert.Equal("web.example:8080", settings.HTTPProxy.ToString());
+            Assert.Equal("files.example:2121", settings.FTPProxy.ToString());
+            Assert.Equal("secure.example:8443", settings.SecureProxy.ToString());
+            Assert.Equal("socks.example:1080", settings.SocksProxy.ToString());
+        }
     }
 }

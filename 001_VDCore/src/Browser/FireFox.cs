@@ -154,9 +154,9 @@ namespace VD.Core.Browser
 
                                             //параметры каждого сокрктнного типа схемы подключения
                                             lFileContent = SetProxyServerDesctiption(@"http", value.HTTPProxy, lFileContent);
-                                            lFileContent = SetProxyServerDesctiption(@"ftp", value.HTTPProxy, lFileContent);
-                                            lFileContent = SetProxyServerDesctiption(@"ssl", value.HTTPProxy, lFileContent);
-                                            lFileContent = SetProxyServerDesctiption(@"socks", value.HTTPProxy, lFileContent);
+                                            lFileContent = SetProxyServerDesctiption(@"ftp", value.FTPProxy, lFileContent);
+                                            lFileContent = SetProxyServerDesctiption(@"ssl", value.SecureProxy, lFileContent);
+                                            lFileContent = SetProxyServerDesctiption(@"socks", value.SocksProxy, lFileContent);
                                         }
 
                                         // The whole prefs.js is rewritten, even when no proxy was

@@ -39,6 +39,7 @@ namespace VD.Core.Common
             // by height pixels.
             RenderTargetBitmap rtb = new RenderTargetBitmap(width, height, 96d, 96d, PixelFormats.Pbgra32);
             rtb.Render(dv);
+            sri.Stream.Close();
 
             return rtb;
         }

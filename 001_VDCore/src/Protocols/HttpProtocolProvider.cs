@@ -121,22 +121,21 @@ namespace VD.Core.Protocols
 			// Decompression is handled by the request here, while GetRemoteResource does not set
 			// it and unwraps gzip or deflate itself.
 			request.AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate;
-			// FillExtraData must stay after FillIntegrationData and FillCredentials, because it
-			// can open the request stream for POST, after which the request can no longer be
-			// changed.
+			// FillExtraData must stay after FillIntegrationData, FillCredentials and FillHeaders,
+			// because it can open the request stream for POST, after which the request can no
+			// longer be changed.
 			FillIntegrationData(request, rl);
 			FillCredentials(request, rl);
-			FillExtraData(request, rl);
 			FillHeaders(request, rl);
+			FillExtraData(request, rl);
 
 			// Position 0 sends no Range header; a positive end gives a closed range and zero or
 			// less an open one, e.g. 100 and 199 give "bytes=100-199".
 			if (initialPosition != 0) {
 				if (endPosition <= 0) {
-					// Positions are narrowed to Int32, so offsets past 2 GB overflow.
-					request.AddRange((Int32)initialPosition);
+					request.AddRange(initialPosition);
 				} else {
-					request.AddRange("bytes", (Int32)initialPosition, (Int32)endPosition);
+					request.AddRange("bytes", initialPosition, endPosition);
 				}
 			}
 
@@ -249,8 +248,8 @@ namespace VD.Core.Protocols
 			HttpWebRequest request = (HttpWebRequest)GetRequest(rl);
 			FillCredentials(request, rl);
 			FillHeaders(request, rl);
-			FillExtraData(request, rl);
 			FillIntegrationData(request, rl);
+			FillExtraData(request, rl);
 			HttpWebResponse response = (HttpWebResponse)request.GetResponse();
 			RemoteFileInfo result = new RemoteFileInfo();
 			result.MimeType = response.ContentType;

@@ -35,14 +35,14 @@ namespace VD.Core.Video.Search
         return results; // there is no way to perform information searching for google.video
       }
 
-      string searchRequest = string.Format(SEARCH, criterion, this.Name, count, startIndex);
+      string searchRequest = string.Format(SEARCH, Uri.EscapeDataString(criterion), this.Name, count, startIndex);
 
       HttpProtocolProvider protocol = new HttpProtocolProvider();
       string realContentType;
       Stream responseStream = protocol.CreateStream(new ResourceLocation(searchRequest), 0, 0, out realContentType);
       IEnumerable<XElement> items;
 
-      using (XmlReader xReader = XmlReader.Create(new StreamReader(responseStream, GetEncoding(realContentType))))
+      using (XmlReader xReader = XmlReader.Create(new StreamReader(responseStream, GetEncoding(realContentType)), new XmlReaderSettings { CloseInput = true }))
       {
         XElement xml = XElement.Load(xReader);
 

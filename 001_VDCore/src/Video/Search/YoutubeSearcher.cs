@@ -65,7 +65,7 @@ namespace VD.Core.Video.Search
                     break;
                 case SearchType.Playlist:
                     //playlist with criterion playlistId
-                    if (!Regex.Match(criterion, @"\A([0-9]*[A-Z]*)*[0-9]+[A-Z]+([0-9]*[A-Z]*)*\z").Success)
+                    if (!Regex.Match(criterion, @"\A[0-9A-Z]*[0-9][A-Z][0-9A-Z]*\z").Success)
                     {
                         // search playlists if not id
                         query.Uri = new Uri("http://gdata.youtube.com/feeds/api/playlists/snippets");
