@@ -27,7 +27,7 @@ namespace VDCore.Tests
         public void ProxyIsReadFromTheProfileWrittenAndReadBack()
         {
             string prefs = WriteProfile("user_pref(\"network.proxy.http\", \"old.example\");\nuser_pref(\"network.proxy.http_port\", 3128);\n" +
-                "user_pref(\"network.proxy.share_proxy_settings\", true);\nuser_pref(\"network.proxy.type\", 0);\n");
+                "user_pref(\"network.proxy.share_proxy_settings\", false);\nuser_pref(\"network.proxy.type\", 1);\n");
             FireFox browser = new FireFox();
 
             ProxySettings settings = browser.ProxySettings;

@@ -87,7 +87,8 @@ namespace VD.Core.Browser
 
 
                                         bool lNetworkProxyShareSettings = false;
-                                        bool.TryParse(lNetworkProxyShareSettingsString, out lNetworkProxyShareSettings);
+                                        // network.proxy.type is 1 for manual proxies and 0 for none.
+                                        lNetworkProxyShareSettings = lNetworkProxyTypeString == @"1";
 
                                         lProxySettings = new ProxySettings();
 
