@@ -200,6 +200,7 @@ namespace VD.Core
 
 		#region INotifyPropertyChanged member
 
+		[field: NonSerialized]
 		public event PropertyChangedEventHandler PropertyChanged;
 		private void NotifyPropertyChanged(String info)
 		{

@@ -618,9 +618,7 @@ namespace VD.Core.VideoConversion
             {
                 // encrypt profiles before save
                 EncryptionHelper eh = new EncryptionHelper();
-                // GetBuffer returns the whole internal buffer, which can be longer than the
-                // serialized data, so trailing unused bytes are encrypted too.
-                eh.Encrypt(stream.GetBuffer(), fs);
+                eh.Encrypt(stream.GetBuffer(), stream.Length, fs);
             }
         }
 

@@ -179,9 +179,9 @@ namespace VD.Core.VideoConversion
                 if (profile.FileFormat != "ogg")
                 {
                     // Pass 1 drops audio with -an, and its template has no [AUDIO], [vol] or
-                    // [CROP] slots, so those replacements do nothing there. Cropping and volume
-                    // apply only in pass 2. Both passes write the same output path, which -y lets
-                    // them overwrite.
+                    // [CROP] slots, so those replacements do nothing there. Volume, and cropping
+                    // unless a watermark graph carries it, apply only in pass 2. Both passes write
+                    // the same output path, which -y lets them overwrite.
                     cmd1 = CMD_LINE_MULTIPASS1.
                         Replace("[THREADS]", threadsSetting).
                         Replace("[VIDEO]", videoSettings).
@@ -208,7 +208,7 @@ namespace VD.Core.VideoConversion
                 {
                     cmd1 = CMD_LINE_MULTIPASS1.
                         Replace("[THREADS]", threadsSetting).
-                        Replace("[VIDEO]", videoSettings).
+                        Replace("[VIDEO]", GetSize(profile.Width, profile.Height)).
                         Replace("[AUDIO]", String.Empty).
                         Replace("[FORMAT]", "-f ogg").
                         Replace("[CROP]", crop).
@@ -219,7 +219,7 @@ namespace VD.Core.VideoConversion
 
                     cmd2 = CMD_LINE_MULTIPASS2.
                         Replace("[THREADS]", threadsSetting).
-                        Replace("[VIDEO]", videoSettings).
+                        Replace("[VIDEO]", GetSize(profile.Width, profile.Height)).
                         Replace("[AUDIO]", String.Empty).
                         Replace("[FORMAT]", "-f ogg").
                         Replace("[CROP]", crop).
@@ -266,7 +266,9 @@ namespace VD.Core.VideoConversion
 
         private static string GetCropSettings(VideoConversionProfile profile)
         {
-            if (profile.CropArea == null)
+            // A watermark graph carries the crop itself (see GetLogoSettings), since the encoder
+            // keeps only the last -vf option.
+            if (profile.CropArea == null || !string.IsNullOrEmpty(profile.WatermarkText) || (!string.IsNullOrEmpty(profile.WatermarkLogo) && File.Exists(profile.WatermarkLogo)))
             {
                 return string.Empty;
             }
@@ -285,6 +287,9 @@ namespace VD.Core.VideoConversion
             // A logo counts only when the path is set and the file exists; otherwise the image
             // part is dropped.
             bool hasLogo = !string.IsNullOrEmpty(profile.WatermarkLogo) && File.Exists(profile.WatermarkLogo);
+            // A crop runs first inside this graph, so the overlays are placed on the cropped frame.
+            var crop = profile.CropArea;
+            string input = (crop == null) ? "[in]" : String.Format("[in] crop=in_w-{0}:in_h-{1}:{2}:{3} [crop]; [crop]", crop.Value.Width + crop.Value.X, crop.Value.Height + crop.Value.Y, crop.Value.X, crop.Value.Y);
             
             if (hasLogo)
             {
@@ -293,8 +298,8 @@ namespace VD.Core.VideoConversion
                 // closes the chain with [out] and the quote, so the image part must be appended
                 // before the text part.
                 string str = (!(string.IsNullOrEmpty(profile.WatermarkText))) ? 
-                            " -vf \"movie='{0}' [logo1]; [in][logo1] overlay={1} [in+logo1];" : 
-                            "-vf \"movie='{0}' [logo1]; [in][logo1] overlay={1} [out]\"";
+                            " -vf \"movie='{0}' [logo1]; {2}[logo1] overlay={1} [in+logo1];" : 
+                            "-vf \"movie='{0}' [logo1]; {2}[logo1] overlay={1} [out]\"";
                 
                 string path = Path.GetDirectoryName(System.Windows.Forms.Application.ExecutablePath);
                 string fileName = Guid.NewGuid().ToString() + Path.GetExtension(profile.WatermarkLogo);
@@ -306,7 +311,7 @@ namespace VD.Core.VideoConversion
                 // GetConversionString call this once, so both passes share one file.
                 File.Copy(profile.WatermarkLogo, Path.Combine(path, fileName));
 
-                settings = string.Format(str, fileName, ComposeWatermarkPos(profile.WatermarkPosition));
+                settings = string.Format(str, fileName, ComposeWatermarkPos(profile.WatermarkPosition), input);
             }
 
             if (!string.IsNullOrEmpty(profile.WatermarkText))
@@ -314,12 +319,13 @@ namespace VD.Core.VideoConversion
                 string fileName = CreateImageFileFromText(profile);
 
                 // Takes the continuation that reads [in+logo1] when an image fragment is already
-                // open. Otherwise it builds a complete -vf filter of its own on [in].
+                // open. Otherwise it builds a complete -vf filter of its own on [in], cropped first
+                // when a crop is set.
                 string str = hasLogo ? 
                              " movie='{0}' [logo2]; [in+logo1][logo2] overlay={1} [out]\"" : 
-                             "-vf \"movie='{0}' [logo2]; [in][logo2] overlay={1} [out]\"";
+                             "-vf \"movie='{0}' [logo2]; {2}[logo2] overlay={1} [out]\"";
 
-                settings += string.Format(str, fileName, ComposeWatermarkPos(profile.WatermarkTextPosition));
+                settings += string.Format(str, fileName, ComposeWatermarkPos(profile.WatermarkTextPosition), input);
             }
             
             return settings;
@@ -357,13 +363,15 @@ namespace VD.Core.VideoConversion
             string fileName = profile.Identity + ".png";
             string path = Path.GetDirectoryName(System.Windows.Application.ResourceAssembly.Location);
             string fullPath = Path.Combine(path, fileName);
-            FileStream stream = new FileStream(fullPath, FileMode.Create);
-
-            image.Save(stream, System.Drawing.Imaging.ImageFormat.Png);
+            using (FileStream stream = new FileStream(fullPath, FileMode.Create))
+            {
+                image.Save(stream, System.Drawing.Imaging.ImageFormat.Png);
+            }
 
             image.Dispose();
             graphics.Dispose();
-            stream.Close();
+            font.Dispose();
+            format.Dispose();
 
             return fileName;
         }

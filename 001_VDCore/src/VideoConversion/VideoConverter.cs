@@ -137,6 +137,7 @@ namespace VD.Core.VideoConversion
 			}
 			catch (Exception ex)
 			{
+				er = 1;
 				logger.DebugException("Unable to convert file", ex);
 				VD.Core.ErrorManagement.LogManager.Instance.Add(new LogItem()
 				{
@@ -205,6 +206,10 @@ namespace VD.Core.VideoConversion
 			}
 			catch 
 			{ }
+			finally
+			{
+				shellProcess.Dispose();
+			}
 			return ret;
 		}
 
@@ -244,14 +249,18 @@ namespace VD.Core.VideoConversion
 				int er = shellProcess.ExitCode;
 				if (er == 0)
 				{
-					// Files are returned only on exit code 0. Any other outcome gives an empty
+					// Files are returned only on exit code 0. Any other exit code gives an empty
 					// array, with duration set to whatever was parsed.
 					return Directory.GetFiles(ApplicationSettings.AppData, string.Format("{0}???.jpg", identity));
 				}
 			}
 			catch (Exception ex)
 			{
-				new TelmeLinException(LocExtension.GetString("ThumbnailCreationException"),ex);
+				throw new TelmeLinException(LocExtension.GetString("ThumbnailCreationException"),ex);
+			}
+			finally
+			{
+				shellProcess.Dispose();
 			}
 			return new string[0];
 		}
@@ -281,9 +290,9 @@ namespace VD.Core.VideoConversion
 			{
 				try
 				{
-					shellProcess.Close();
 					shellProcess.Kill();
 					shellProcess.WaitForExit();
+					shellProcess.Close();
 				}
 				catch 
 				{ }
