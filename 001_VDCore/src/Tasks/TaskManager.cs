@@ -770,8 +770,8 @@ namespace VD.Core.Tasks
             IList<Task> downloadTasks = new List<Task>();
             foreach (Guid guid in dependentOnDownloads)
             {
-                // First throws if any Guid is not in the list, including Guid.Empty from a failed
-                // AddDownloadTask.
+                // First throws if any Guid is not in the list; the URL overload passes no Guid.Empty
+                // from a failed AddDownloadTask.
                 downloadTasks.Add(tasks.First(t => t.Guid == guid));
             }
 
