@@ -244,13 +244,13 @@ namespace TelmeLin.UI
                         }
                     }
 
-                         DateTime tmp;
+                         DateTime parsedDate;
                          DateTime? PublishedOn;
                         // Dates are parsed with invariant culture. The result is null when parsing
                         // fails.
-                        if (pubDate != null && !string.IsNullOrEmpty(pubDate.Value) && DateTime.TryParse(pubDate.Value, System.Globalization.CultureInfo.InvariantCulture.DateTimeFormat, System.Globalization.DateTimeStyles.None, out tmp))
+                        if (pubDate != null && !string.IsNullOrEmpty(pubDate.Value) && DateTime.TryParse(pubDate.Value, System.Globalization.CultureInfo.InvariantCulture.DateTimeFormat, System.Globalization.DateTimeStyles.None, out parsedDate))
                         {
-                            PublishedOn = tmp;
+                            PublishedOn = parsedDate;
                         }
                         else
                         {
@@ -263,7 +263,7 @@ namespace TelmeLin.UI
                         // when it was published at or after the last successful read. For example,
                         // with DownloadSince at 10:00, an entry published at 09:59 is listed but
                         // not downloaded.
-                        var dw = feed.DownloadSince.HasValue && pubDate != null  && !string.IsNullOrEmpty(pubDate.Value)?  (feed.DownloadSince.HasValue && PublishedOn.HasValue? PublishedOn>=feed.DownloadSince : false): true ;
+                        var isDueForDownload = feed.DownloadSince.HasValue && pubDate != null  && !string.IsNullOrEmpty(pubDate.Value)?  (feed.DownloadSince.HasValue && PublishedOn.HasValue? PublishedOn>=feed.DownloadSince : false): true ;
                         if (!string.IsNullOrEmpty(videoLink))
                         {
                             // Newlines in titles become spaces. Short links of the form
@@ -271,7 +271,7 @@ namespace TelmeLin.UI
                             results.Add(new FeedItemInfo { Feed = feed, VideoName = (title != null ? title.Value.Replace("\n", " ").Trim() : string.Empty), 
                                 LinkUrl = videoLink.Replace("http://youtube.com/?v=", "http://www.youtube.com/watch?v="), 
                                 ThumnailUrl = thumb, PreferedConversionProfileIdentity=preferedProfileIdentity, 
-                                DownloadImmediately = downloadImmediately? dw : false,
+                                DownloadImmediately = downloadImmediately? isDueForDownload : false,
                                 DefaultDownloadLocation = feed.DefaultLocation,
                                 Published = PublishedOn
                             });
@@ -300,11 +300,11 @@ namespace TelmeLin.UI
                     var pubDate = item.Element(XName.Get("pubDate"));
                     string linkUrl = link != null ? link.Value : string.Empty;
 
-                    DateTime tmp;
+                    DateTime parsedDate;
                     DateTime? PublishedOn;
-                        if (pubDate != null && !string.IsNullOrEmpty(pubDate.Value) && DateTime.TryParse(pubDate.Value, System.Globalization.CultureInfo.InvariantCulture.DateTimeFormat, System.Globalization.DateTimeStyles.None, out tmp))
+                        if (pubDate != null && !string.IsNullOrEmpty(pubDate.Value) && DateTime.TryParse(pubDate.Value, System.Globalization.CultureInfo.InvariantCulture.DateTimeFormat, System.Globalization.DateTimeStyles.None, out parsedDate))
                         {
-                            PublishedOn = tmp;
+                            PublishedOn = parsedDate;
                         }
                         else
                         {
@@ -313,7 +313,7 @@ namespace TelmeLin.UI
 
                         // Same rule as for Atom entries: a missing DownloadSince or a missing
                         // pubDate means download, and an unparsable date means do not download.
-                        var dw = feed.DownloadSince.HasValue && pubDate != null  && !string.IsNullOrEmpty(pubDate.Value)?  (feed.DownloadSince.HasValue && PublishedOn.HasValue? PublishedOn>=feed.DownloadSince : false): true ;
+                        var isDueForDownload = feed.DownloadSince.HasValue && pubDate != null  && !string.IsNullOrEmpty(pubDate.Value)?  (feed.DownloadSince.HasValue && PublishedOn.HasValue? PublishedOn>=feed.DownloadSince : false): true ;
 
                     if (!string.IsNullOrEmpty(linkUrl))
                     {
@@ -327,7 +327,7 @@ namespace TelmeLin.UI
                               LinkUrl = linkUrl.Replace("http://youtube.com/?v=", "http://www.youtube.com/watch?v="),
                               ThumnailUrl =  (description != null? GetImgUrlSubstr(description.Value): string.Empty),
                               PreferedConversionProfileIdentity = preferedProfileIdentity,
-                              DownloadImmediately = downloadImmediately? dw : false,
+                              DownloadImmediately = downloadImmediately? isDueForDownload : false,
                               DefaultDownloadLocation = feed.DefaultLocation,
                               Published = PublishedOn
                             });
