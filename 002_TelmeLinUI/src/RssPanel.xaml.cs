@@ -60,7 +60,7 @@ namespace TelmeLin.UI
         {
             txtWarning.Visibility = FeedsManager.Instance.FeedDescriptions.Count>0 ? Visibility.Hidden : Visibility.Visible;
 
-            FeedsManager.Instance.FeedDescriptions.CollectionChanged += Instance_CollectionChanged;
+            FeedsManager.Instance.FeedDescriptions.CollectionChanged += FeedDescriptions_CollectionChanged;
         }
 
         private BackgroundWorker backgroundWorker;
@@ -154,7 +154,7 @@ namespace TelmeLin.UI
           }
         }
 
-        private void Instance_CollectionChanged(object sender, System.Collections.Specialized.NotifyCollectionChangedEventArgs e)
+        private void FeedDescriptions_CollectionChanged(object sender, System.Collections.Specialized.NotifyCollectionChangedEventArgs e)
         {
           UpdateFeedFilterOptions();
           // A feed-list change rebuilds the filter list, toggles the warning, and triggers a
