@@ -302,9 +302,9 @@ namespace TelmeLin
                 if (FunctionalityManagementCore.Instance.CheckAvailability(FunctionalityManagementCore.LimitedFunctions.Rss, true, LocExtension.GetString("RssUnavailable"), this))
                 {
                     RssPanel rssPanel = new RssPanel();
-                    rssPanel.Download += rssPanel_Download;
-                    rssPanel.Play += rssPanel_OpenUrl;
-                    rssPanel.Browse += rssPanel_OpenUrl;
+                    rssPanel.Download += videoList_Download;
+                    rssPanel.Play += videoList_OpenUrl;
+                    rssPanel.Browse += videoList_OpenUrl;
                     rssPanel.OpenSettings += rssPanel_OpenSettings;
                     rssHost.Content = rssPanel;
                 }
@@ -315,9 +315,9 @@ namespace TelmeLin
         /// Queues the video with the item's profile (the Original profile when it names none that
         /// exists) into the item's folder (the default folder when it names none).
         /// </summary>
-        private void rssPanel_Download(object sender, DownloadEventArgs e)
+        private void videoList_Download(object sender, DownloadEventArgs e)
         {
-            logger.Trace("rssPanel_Download");
+            logger.Trace("videoList_Download");
             try
             {
                 ConversionProfileManager profiles = ConversionProfileManager.Instance;
@@ -332,9 +332,9 @@ namespace TelmeLin
             }
         }
 
-        private void rssPanel_OpenUrl(object sender, UrlEventArgs e)
+        private void videoList_OpenUrl(object sender, UrlEventArgs e)
         {
-            logger.Trace("rssPanel_OpenUrl");
+            logger.Trace("videoList_OpenUrl");
             Utils.OpenByShell(e.Url);
         }
 
