@@ -83,19 +83,17 @@ namespace VD.Core.Browser
                                         var lFileValues = File.ReadAllText(lPath);
 
                                         var lNetworkProxyTypeString = GetConfigParameterValue(@"network.proxy.type", lFileValues);
-                                        var lNetworkProxyShareSettingsString = GetConfigParameterValue(@"network.proxy.share_proxy_settings", lFileValues);
 
 
-                                        bool lNetworkProxyShareSettings = false;
                                         // network.proxy.type is 1 for manual proxies and 0 for none.
-                                        lNetworkProxyShareSettings = lNetworkProxyTypeString == @"1";
+                                        bool lNetworkProxyEnabled = lNetworkProxyTypeString == @"1";
 
                                         lProxySettings = new ProxySettings();
 
-                                        lProxySettings.HTTPProxy = GetProxyServerDesctiption(@"http", lNetworkProxyShareSettings, lFileValues);
-                                        lProxySettings.FTPProxy = GetProxyServerDesctiption(@"ftp", lNetworkProxyShareSettings, lFileValues);
-                                        lProxySettings.SecureProxy = GetProxyServerDesctiption(@"ssl", lNetworkProxyShareSettings, lFileValues);
-                                        lProxySettings.SocksProxy = GetProxyServerDesctiption(@"socks", lNetworkProxyShareSettings, lFileValues);
+                                        lProxySettings.HTTPProxy = GetProxyServerDesctiption(@"http", lNetworkProxyEnabled, lFileValues);
+                                        lProxySettings.FTPProxy = GetProxyServerDesctiption(@"ftp", lNetworkProxyEnabled, lFileValues);
+                                        lProxySettings.SecureProxy = GetProxyServerDesctiption(@"ssl", lNetworkProxyEnabled, lFileValues);
+                                        lProxySettings.SocksProxy = GetProxyServerDesctiption(@"socks", lNetworkProxyEnabled, lFileValues);
                                     }
 
                                 }
