@@ -31,10 +31,10 @@ namespace VD.Core.Browser
 
             if (!string.IsNullOrEmpty(fullAddress))
             {
-                string userName;
+                string address;
                 int port;
-                ParseAddress(fullAddress, out userName, out port);
-                Address = userName;
+                ParseAddress(fullAddress, out address, out port);
+                Address = address;
                 Port = port;
             }
 
