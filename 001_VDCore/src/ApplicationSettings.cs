@@ -644,9 +644,9 @@ namespace VD.Core
         {
             get
             {
-                string configLocation = Path.Combine(LocalAppData, "downloadedRSS.txt");
-                logger.Trace(string.Format("DownloadedRssLocation={0}", configLocation));
-                return configLocation;
+                string rssLocation = Path.Combine(LocalAppData, "downloadedRSS.txt");
+                logger.Trace(string.Format("DownloadedRssLocation={0}", rssLocation));
+                return rssLocation;
             }
         }
 
@@ -658,9 +658,9 @@ namespace VD.Core
         {
             get
             {
-                string configLocation = Path.Combine(AppData, "cache.xml");
-                logger.Trace(string.Format("CacheLocation={0}", configLocation));
-                return configLocation;
+                string cacheLocation = Path.Combine(AppData, "cache.xml");
+                logger.Trace(string.Format("CacheLocation={0}", cacheLocation));
+                return cacheLocation;
             }
         }
 
@@ -673,12 +673,12 @@ namespace VD.Core
         {
             get
             {
-                string configLocation = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "TelmeLin");
+                string localAppData = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "TelmeLin");
                 try
                 {
-                    if (!Directory.Exists(configLocation))
+                    if (!Directory.Exists(localAppData))
                     {
-                        Directory.CreateDirectory(configLocation);
+                        Directory.CreateDirectory(localAppData);
                     }
                 }
                 catch(Exception ex)
@@ -686,8 +686,8 @@ namespace VD.Core
                     logger.DebugException("Unable to create LocalAppData folder", ex);
                 }
                     
-                logger.Trace(string.Format("LocalAppData={0}", configLocation));
-                return configLocation;
+                logger.Trace(string.Format("LocalAppData={0}", localAppData));
+                return localAppData;
             }
         }
 
@@ -696,20 +696,20 @@ namespace VD.Core
         {
             get
             {
-                string configLocation = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "TelmeLin");
+                string appData = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "TelmeLin");
                 try
                 {
-                    if (!Directory.Exists(configLocation))
+                    if (!Directory.Exists(appData))
                     {
-                        Directory.CreateDirectory(configLocation);
+                        Directory.CreateDirectory(appData);
                     }
                 }
                 catch (Exception ex)
                 {
                     logger.DebugException("Unable to create AppData folder", ex);
                 }
-                logger.Trace(string.Format("AppData={0}", configLocation));
-                return configLocation;
+                logger.Trace(string.Format("AppData={0}", appData));
+                return appData;
             }
         }
 
@@ -823,9 +823,9 @@ namespace VD.Core
                 {
                     startUp = @"C:\ProgramData\Microsoft\Windows\Start Menu\Programs\Startup";
                 }
-                string configLocation = Path.Combine(startUp, STARTUP_SHORTCUT_FILE);
-                logger.Trace(string.Format("StartupLinkPath={0}", configLocation));
-                return configLocation;
+                string linkPath = Path.Combine(startUp, STARTUP_SHORTCUT_FILE);
+                logger.Trace(string.Format("StartupLinkPath={0}", linkPath));
+                return linkPath;
             }
         }
 
