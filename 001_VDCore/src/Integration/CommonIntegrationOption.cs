@@ -152,8 +152,7 @@ namespace VD.Core.Integration
                 MemoryStream encr = new MemoryStream();
                 // GetBuffer returns the whole internal buffer, including unused capacity past the
                 // serialized XML, so only its first ms.Length bytes are encrypted.
-                byte[] ar = ms.GetBuffer();
-                enc.Encrypt(ar, ms.Length, encr);
+                enc.Encrypt(ms.GetBuffer(), ms.Length, encr);
                 // The whole ciphertext is written. ToArray holds exactly the written bytes, and it
                 // still works after Encrypt has closed encr.
                 byte[] encrBytes = encr.ToArray();
