@@ -168,16 +168,16 @@ namespace VD.Core.Integration {
         /// exists, it creates one under the full name. Errors from PostMessage reach the caller.
         /// </summary>
         public static void PublishMessage(String url, String caption, String message) {
-            String appName = typeof(FacebookIntegrationOption).FullName;
+            String fullTypeName = typeof(FacebookIntegrationOption).FullName;
             String typeName = typeof(FacebookIntegrationOption).Name;
             FacebookIntegrationOption handler = null;
-            if (ApplicationSettings.Instance.IntegrationOptions.ContainsKey(appName)) {
-                handler = (FacebookIntegrationOption)ApplicationSettings.Instance.IntegrationOptions[appName];
+            if (ApplicationSettings.Instance.IntegrationOptions.ContainsKey(fullTypeName)) {
+                handler = (FacebookIntegrationOption)ApplicationSettings.Instance.IntegrationOptions[fullTypeName];
             } else if (ApplicationSettings.Instance.IntegrationOptions.ContainsKey(typeName)) {
                 handler = (FacebookIntegrationOption)ApplicationSettings.Instance.IntegrationOptions[typeName];
             } else {
                 handler = new FacebookIntegrationOption();
-                ApplicationSettings.Instance.IntegrationOptions.Add(appName, handler);
+                ApplicationSettings.Instance.IntegrationOptions.Add(fullTypeName, handler);
             }
 
             if (handler != null) {
@@ -193,10 +193,10 @@ namespace VD.Core.Integration {
         /// </summary>
         public static void PublishVideoEvent(String url, String caption, Boolean checkPostMyActivityParam) {
             
-            String appName = typeof(FacebookIntegrationOption).FullName;
+            String fullTypeName = typeof(FacebookIntegrationOption).FullName;
             try {
-                if (ApplicationSettings.Instance.IntegrationOptions.ContainsKey(appName)) {
-                    FacebookIntegrationOption handler = (FacebookIntegrationOption)ApplicationSettings.Instance.IntegrationOptions[appName];
+                if (ApplicationSettings.Instance.IntegrationOptions.ContainsKey(fullTypeName)) {
+                    FacebookIntegrationOption handler = (FacebookIntegrationOption)ApplicationSettings.Instance.IntegrationOptions[fullTypeName];
                     if (!checkPostMyActivityParam || handler.PostMyActivity) {
                         handler.PostMessage(url, caption, LocExtension.GetString("FacebookEventMessage_Downloaded"));                        
                     }
