@@ -89,7 +89,7 @@ namespace VD.Core
                         {
                             if (File.Exists(MessageSettingsLocation))
                             {
-                                logger.Trace("Deserialize instance of ApplicationSettings");
+                                logger.Trace("Deserialize instance of MessageManager");
                                 using (FileStream stream = new FileStream(MessageSettingsLocation, FileMode.Open, FileAccess.Read))
                                 {
                                     XmlSerializer serializer = new XmlSerializer(typeof(MessageManager));

@@ -164,7 +164,7 @@ namespace VD.Core
 		/// <param name="cmd"></param>
 		public static void OpenByShell(string cmd)
 		{
-            logger.Trace("tabBurn_Checked");
+            logger.Trace("OpenByShell");
 			// A null or empty command is ignored. Process.Start(string) goes through the shell, so
 			// a document or URL opens in its associated program.
 			if (!string.IsNullOrEmpty(cmd))

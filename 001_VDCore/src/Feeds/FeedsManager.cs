@@ -81,7 +81,7 @@ namespace VD.Core.Feeds
                         {
                             if (File.Exists(FeedsSettingsLocation))
                             {
-                                logger.Trace(@"Deserialize instance of ApplicationSettings");
+                                logger.Trace(@"Deserialize instance of FeedsManager");
                                 using (FileStream stm = new FileStream(FeedsSettingsLocation, FileMode.Open, FileAccess.Read))
                                 {
                                     XmlSerializer xs = new XmlSerializer(typeof(FeedsManager));

@@ -126,7 +126,7 @@ namespace VD.Core.Integration {
         /// post-error message.
         /// </summary>
         public void PostMessage(String url, String caption, String message) {
-            logger.Trace("PublishDownloadedVideoEvent");            
+            logger.Trace("PostMessage");            
             try {                
                 if (String.IsNullOrEmpty(AccessToken)) {
                     AuthorizeApplication();
@@ -209,7 +209,7 @@ namespace VD.Core.Integration {
         #endregion //Facebook API
 
         private void btnConnect_Click(object sender, RoutedEventArgs e) {
-            logger.Trace("GetSecurityCookies");
+            logger.Trace("btnConnect_Click");
             
             // Authorization runs only without a token; an existing token only raises a warning.
             if (String.IsNullOrEmpty(AccessToken)) {

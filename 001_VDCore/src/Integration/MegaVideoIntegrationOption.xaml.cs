@@ -66,7 +66,7 @@ namespace VD.Core.Integration
 
     private void btnConnect_Click(object sender, RoutedEventArgs e)
     {
-      logger.Trace("GetSecurityCookies");
+      logger.Trace("btnConnect_Click");
       if (LocalCookieContainer == null && IsAuthorizable)
       {
         if (!LogIn())

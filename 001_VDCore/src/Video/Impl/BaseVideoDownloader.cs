@@ -92,7 +92,7 @@ namespace VD.Core.Video.Impl
 
 		private string RemoveIncompatibleSymbols(string title)
 		{
-			logger.Trace("title");
+			logger.Trace("RemoveIncompatibleSymbols");
 			// The order matters: "\\r\\n" is never matched because "\\n" and "\\r" are removed
 			// first. ".com" becomes "com" so a title is not taken as a file extension.
 			return title.Replace("/", "-").Replace(":", String.Empty).Replace("&amp;", String.Empty).Replace("quot;", String.Empty).Replace(".com", "com").Replace("|", string.Empty).Replace("?", string.Empty)

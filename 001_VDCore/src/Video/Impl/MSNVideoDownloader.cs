@@ -42,7 +42,7 @@ namespace VD.Core.Video.Impl
 
 		protected override string GetTitle(string pageData)
 		{
-			logger.Trace("ResolveVideoURL");
+			logger.Trace("GetTitle");
 			// The first h1 is preferred and HTML-decoded; the raw title element is the fallback.
 			Match titleMatch = Regex.Match(pageData, @"<h1[^>]*>(.*?)</h1>");
 			if(titleMatch.Success)
