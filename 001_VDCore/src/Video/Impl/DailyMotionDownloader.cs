@@ -52,25 +52,21 @@ namespace VD.Core.Video.Impl
       // preset the video title
       videoTitle = GetTitle(pageData);
 
-      string flashVars0 = HttpUtility.UrlDecode(TextUtil.JustAfter(pageData, "addVariable(\"video\", \"", "\");"));
-
-      Dictionary<string, string> urlPerFormatDictionary = new Dictionary<string, string>();
+      string videoVariable = HttpUtility.UrlDecode(TextUtil.JustAfter(pageData, "addVariable(\"video\", \"", "\");"));
 
       // preset the video source to empty string
       string videoSrc = string.Empty;
 
       IList<ResourceLocation> mirrorsList = new List<ResourceLocation>();
 
-      if (!string.IsNullOrEmpty(flashVars0))
+      if (!string.IsNullOrEmpty(videoVariable))
       {
         try
         {
-          MatchCollection matches1 = Regex.Matches(flashVars0, DATA_PARSE_EXPRESSION);
-          if (matches1.Count > 0)
+          MatchCollection matches = Regex.Matches(videoVariable, DATA_PARSE_EXPRESSION);
+          if (matches.Count > 0)
           {
-            int count1 = 0;
-
-            foreach (Match m in matches1)
+            foreach (Match m in matches)
             {
               string itemName = m.Groups["name"].Value;
               string itemValue = m.Groups["value"].Value;
@@ -105,15 +101,13 @@ namespace VD.Core.Video.Impl
               }
 
               mirrorsList.Add(item);
-
-              count1++;
             }
           }
           else
           {
-            if (flashVars0.StartsWith("http://www.dailymotion.com") && flashVars0.Contains("/video/"))
+            if (videoVariable.StartsWith("http://www.dailymotion.com") && videoVariable.Contains("/video/"))
             {
-              videoSrc = flashVars0;
+              videoSrc = videoVariable;
               ResourceLocation item = new ResourceLocation(videoSrc, VD.Core.Utils.KbpsPriority.max);
               mirrorsList.Add(item);
             }
@@ -196,9 +190,9 @@ namespace VD.Core.Video.Impl
         }
       }
 
-      string artist = TextUtil.JustAfter(pageData, "type=\\\"text/javascript\\\" src=\\\"", "\\\"");
-      if (!string.IsNullOrEmpty(artist))
-        GetData(new ResourceLocation(artist));
+      string scriptSrc = TextUtil.JustAfter(pageData, "type=\\\"text/javascript\\\" src=\\\"", "\\\"");
+      if (!string.IsNullOrEmpty(scriptSrc))
+        GetData(new ResourceLocation(scriptSrc));
 
       mirrors = mirrorsList.Count > 0 ? mirrorsList.ToArray() : null;
 
@@ -249,7 +243,7 @@ namespace VD.Core.Video.Impl
         logger.DebugException("NormalizeURL", ex);
         return null;
       }
-      AppendFamilyFilterCookier(resultLocation);
+      AppendFamilyFilterCookies(resultLocation);
       return resultLocation;
     }
 
@@ -257,7 +251,7 @@ namespace VD.Core.Video.Impl
     /// Adds the special cookie that allow to get video info
     /// </summary>
     /// <param name="url">URL String to set cookie</param>
-    private void AppendFamilyFilterCookier(ResourceLocation url)
+    private void AppendFamilyFilterCookies(ResourceLocation url)
     {
       // the server should see that content is allowed for any user
       Cookie familyFilterCookie = new Cookie("family_filter", "off");
