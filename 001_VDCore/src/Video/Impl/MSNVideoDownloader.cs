@@ -29,10 +29,10 @@ namespace VD.Core.Video.Impl
 			// Only format 1003 is kept; if several objects carry it, the last one wins.
 			foreach (Match m in videoObjectMatches)
 			{
-				string vm = m.Value;
-				if (vm.Contains("formatCode: 1003"))
+				string videoObject = m.Value;
+				if (videoObject.Contains("formatCode: 1003"))
 				{
-					realURL = TextUtil.JustAfter(vm, "url: '","'");
+					realURL = TextUtil.JustAfter(videoObject, "url: '","'");
 				}
 			}
 			if(!string.IsNullOrEmpty(realURL))

@@ -60,11 +60,11 @@ namespace VD.Core.Video.Impl
                 Uri responseURL = response.ResponseUri;
                 response.Close();
 
-                string info = TextUtil.JustAfter(responseURL.AbsoluteUri.ToLower(), "config_url=", "&");
+                string configUrl = TextUtil.JustAfter(responseURL.AbsoluteUri.ToLower(), "config_url=", "&");
 
                 // Lowercasing the URI also lowered these values, so they are restored after
                 // decoding.
-                return ParseVideoInfo(url, HttpUtility.UrlDecode(info).Replace("none","None").Replace("as3","AS3"), out mirrors, responseURL.AbsoluteUri);
+                return ParseVideoInfo(url, HttpUtility.UrlDecode(configUrl).Replace("none","None").Replace("as3","AS3"), out mirrors, responseURL.AbsoluteUri);
 
             }
             catch (TelmeLinException e)
@@ -109,13 +109,13 @@ namespace VD.Core.Video.Impl
             }
 
             // Singleline lets a rendition's content span several lines.
-            MatchCollection mc = Regex.Matches(mediaConfig, RENDITION_PATTERN, RegexOptions.Singleline);
+            MatchCollection renditionMatches = Regex.Matches(mediaConfig, RENDITION_PATTERN, RegexOptions.Singleline);
 
             IList<RtmpResourceLocation> mirrorList = new List<RtmpResourceLocation>();
 
             int maxBitrate = 0;
 
-            foreach (Match regexMatch in mc)
+            foreach (Match regexMatch in renditionMatches)
             {
                 string rendition = regexMatch.Value;
 

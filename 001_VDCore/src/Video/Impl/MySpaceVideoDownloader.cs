@@ -58,8 +58,8 @@ namespace VD.Core.Video.Impl
             string videoId = TextUtil.JustAfter(url, "videoid=", "&");
             if (string.IsNullOrEmpty(videoId))
             {
-                string buf = TextUtil.JustAfter(pageData, "<param name=\"movie\"", "/>");
-                videoId = TextUtil.JustAfter(buf, "&m=", "&");
+                string movieParam = TextUtil.JustAfter(pageData, "<param name=\"movie\"", "/>");
+                videoId = TextUtil.JustAfter(movieParam, "&m=", "&");
             }
             return videoId;
         }
@@ -68,8 +68,8 @@ namespace VD.Core.Video.Impl
         {
             logger.Trace("ResolveVideoURL");
 
-            ResourceLocation[] rl;
-            return ResolveVideoURL(url, pageData, out videoTitle, out rl);
+            ResourceLocation[] mirrors;
+            return ResolveVideoURL(url, pageData, out videoTitle, out mirrors);
         }
 
         #region IVideoInfoAnalyzer Members

@@ -17,8 +17,8 @@ namespace VD.Core.Video.Impl
 			videoTitle = GetTitle(pageData);
 			// The video address is derived from the thumbnail. For example, a/thumbs/123_1.jpg
 			// loses "thumbs/" and has "_1.jpg" replaced, giving a/123.flv.
-			string thbmnailUrl = TextUtil.JustAfter(pageData, "<link rel='image_src' href='", "'");
-			string result = thbmnailUrl.Replace("thumbs/", string.Empty);
+			string thumbnailUrl = TextUtil.JustAfter(pageData, "<link rel='image_src' href='", "'");
+			string result = thumbnailUrl.Replace("thumbs/", string.Empty);
 			result = Regex.Replace(result, "_[0-9]+\\.jpg", ".flv");
 			return new ResourceLocation(result);
 		}
