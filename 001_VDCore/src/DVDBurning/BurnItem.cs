@@ -65,8 +65,8 @@ namespace VD.Core.DVDBurning
                 isEstimating = true;
                 try
                 {
-                    VideoConverter vz = new VideoConverter();
-                    VideoLength = vz.CalculateVideoLength(FileName);
+                    VideoConverter converter = new VideoConverter();
+                    VideoLength = converter.CalculateVideoLength(FileName);
                 }
                 catch { }
                 finally
