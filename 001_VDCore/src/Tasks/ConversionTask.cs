@@ -316,7 +316,7 @@ namespace VD.Core.Tasks
                                             // duration gives 100, and an unknown duration gives 0.
                                             if (int.TryParse(TextUtil.JustAfter(data, "time=", "."), out time))
                                             {
-                                                backgroundWorker.ReportProgress(duration <= 0 ? 0 : time > duration ? 100 : (int)(time * 100 / duration), duration);
+                                                backgroundWorker.ReportProgress(duration <= 0 ? 0 : time > duration ? 100 : time * 100 / duration, duration);
                                             }
                                         }
 
