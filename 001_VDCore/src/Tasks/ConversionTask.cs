@@ -151,8 +151,7 @@ namespace VD.Core.Tasks
             // the task runs.
             if (File.Exists(fileName))
             {
-                FileInfo fl = new FileInfo(fileName);
-                this.OriginalFileSize = fl.Length;
+                this.OriginalFileSize = new FileInfo(fileName).Length;
             }
 
             // Init background worker
@@ -386,7 +385,7 @@ namespace VD.Core.Tasks
                                         conversionProcess.Dispose();
                                     }
                                 }
-                                catch (Exception excc)
+                                catch (Exception ex)
                                 {
                                     // Each cleanup call has its own try so that one failure does
                                     // not skip the rest.
@@ -411,7 +410,7 @@ namespace VD.Core.Tasks
                                     catch
                                     {
                                     }
-                                    e.Result = new FFMpegException(WPFLocalization.LocExtension.GetString("ConversionErrorOccured"), excc)
+                                    e.Result = new FFMpegException(WPFLocalization.LocExtension.GetString("ConversionErrorOccured"), ex)
                                     {
                                         FFmpegLog = log.ToString(),
                                         ConversionParameters = curConversionString
