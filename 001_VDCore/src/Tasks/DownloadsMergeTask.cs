@@ -272,8 +272,8 @@ namespace VD.Core.Tasks
             {
                 UpdateProcessState(TaskStatus.Converting);
                 string command;
-                string[] conversionString = ConversionProfileManager.GetConversionString(conversionProfile) ?? new string[1];
-                for (int i = 0; i < conversionString.Length; i++)
+                string[] conversionStrings = ConversionProfileManager.GetConversionString(conversionProfile) ?? new string[1];
+                for (int i = 0; i < conversionStrings.Length; i++)
                 {
                     //если конвертация в AVI, то обработку profile мы не добавляем,
                     //поэтому игнорируем возможные параметры в profile
@@ -282,7 +282,7 @@ namespace VD.Core.Tasks
                         // Keeps the profile's options that follow its quoted input placeholder,
                         // including its quoted output placeholder, and substitutes them for the
                         // output slot of the result command.
-                        command = COMMAND_GET_RESULT.Replace("\"{1}\"", TextUtil.JustAfter(conversionString[i], "\"{0}\""));
+                        command = COMMAND_GET_RESULT.Replace("\"{1}\"", TextUtil.JustAfter(conversionStrings[i], "\"{0}\""));
                     }
                     else
                     {
@@ -444,7 +444,7 @@ namespace VD.Core.Tasks
             logger.Trace("GetAVStreams");
             audioStreamFiles = new System.Collections.Generic.List<string>();
             videoStreamFiles = new System.Collections.Generic.List<string>();
-            Size maxWidthHeight = default(Size);
+            Size frameSize = default(Size);
             var tempFiles = new System.Collections.Generic.List<string>();
             foreach (Task task in dependsOnList)
             {
@@ -464,18 +464,18 @@ namespace VD.Core.Tasks
                         string destVideo = tempFile + FILE_EXTENSION_VIDEOSTREAM;
                         // Only the first extracted video is measured. Its size is then forced on
                         // the rest so the raw frames can be concatenated.
-                        if (maxWidthHeight.Width == 0)
+                        if (frameSize.Width == 0)
                         {
                             ConvertFile(string.Format(COMMAND_GET_VIDEO, tempFile, string.Empty, destVideo));
                             //в				размеры видео нужно будет использовать при последующей конвертации видео
                             using (Stream videoStream = new FileStream(destVideo, FileMode.Open))
                             {
-                                maxWidthHeight = GetVideoStreamInfo(videoStream);
+                                frameSize = GetVideoStreamInfo(videoStream);
                             }
                         }
                         else
                         {
-                            ConvertFile(string.Format(COMMAND_GET_VIDEO, tempFile, string.Format(SIZE, maxWidthHeight.Width, maxWidthHeight.Height), destVideo));
+                            ConvertFile(string.Format(COMMAND_GET_VIDEO, tempFile, string.Format(SIZE, frameSize.Width, frameSize.Height), destVideo));
                         }
                         audioStreamFiles.Add(destAudio);
                         videoStreamFiles.Add(destVideo);
