@@ -339,7 +339,7 @@ namespace VD.Core.Tasks
 
             using (Stream target = new FileStream(result, FileMode.Create))
             {
-                int number = 0;
+                int partIndex = 0;
 
                 foreach (string fileName in videoStreamFiles)
                 {
@@ -353,7 +353,7 @@ namespace VD.Core.Tasks
                                 // yuv4mpeg starts with a stream header. For every part after the
                                 // first, bytes are skipped up to just past the first "\nFRAME\n"
                                 // match, so only one header remains.
-                                if (number > 0)
+                                if (partIndex > 0)
                                 {
                                     // If the phrase is not found, -1 is returned, and the copy
                                     // starts at offset 0, including that part's header.
@@ -365,7 +365,7 @@ namespace VD.Core.Tasks
                                     CopyStream(target, source, 0);
                                 }
                             }
-                            number++;
+                            partIndex++;
                         }
                         else
                         {
@@ -388,9 +388,9 @@ namespace VD.Core.Tasks
             var buff = new byte[SMALL_BUFFER_SIZE];
             long oldPosition = videoStream.Position;
             int read = videoStream.Read(buff, 0, SMALL_BUFFER_SIZE);
-            string inf = Encoding.ASCII.GetString(buff, 0, read);
-            string width = TextUtil.JustAfter(inf, " W", " ");
-            string height = TextUtil.JustAfter(inf, " H", " ");
+            string header = Encoding.ASCII.GetString(buff, 0, read);
+            string width = TextUtil.JustAfter(header, " W", " ");
+            string height = TextUtil.JustAfter(header, " H", " ");
             var result = new Size(int.Parse(width), int.Parse(height));
             videoStream.Position = oldPosition;
             return result;
