@@ -151,8 +151,7 @@ namespace VD.Core.Tasks
             // the task runs.
             if (File.Exists(fileName))
             {
-                FileInfo fl = new FileInfo(fileName);
-                this.OriginalFileSize = fl.Length;
+                this.OriginalFileSize = new FileInfo(fileName).Length;
             }
 
             // Init background worker
@@ -316,7 +315,7 @@ namespace VD.Core.Tasks
                                             // duration gives 100, and an unknown duration gives 0.
                                             if (int.TryParse(TextUtil.JustAfter(data, "time=", "."), out time))
                                             {
-                                                backgroundWorker.ReportProgress(duration <= 0 ? 0 : time > duration ? 100 : (int)(time * 100 / duration), duration);
+                                                backgroundWorker.ReportProgress(duration <= 0 ? 0 : time > duration ? 100 : time * 100 / duration, duration);
                                             }
                                         }
 
@@ -386,7 +385,7 @@ namespace VD.Core.Tasks
                                         conversionProcess.Dispose();
                                     }
                                 }
-                                catch (Exception excc)
+                                catch (Exception ex)
                                 {
                                     // Each cleanup call has its own try so that one failure does
                                     // not skip the rest.
@@ -411,7 +410,7 @@ namespace VD.Core.Tasks
                                     catch
                                     {
                                     }
-                                    e.Result = new FFMpegException(WPFLocalization.LocExtension.GetString("ConversionErrorOccured"), excc)
+                                    e.Result = new FFMpegException(WPFLocalization.LocExtension.GetString("ConversionErrorOccured"), ex)
                                     {
                                         FFmpegLog = log.ToString(),
                                         ConversionParameters = curConversionString

@@ -272,8 +272,8 @@ namespace VD.Core.Tasks
             {
                 UpdateProcessState(TaskStatus.Converting);
                 string command;
-                string[] conversionString = ConversionProfileManager.GetConversionString(conversionProfile) ?? new string[1];
-                for (int i = 0; i < conversionString.Length; i++)
+                string[] conversionStrings = ConversionProfileManager.GetConversionString(conversionProfile) ?? new string[1];
+                for (int i = 0; i < conversionStrings.Length; i++)
                 {
                     //если конвертация в AVI, то обработку profile мы не добавляем,
                     //поэтому игнорируем возможные параметры в profile
@@ -282,7 +282,7 @@ namespace VD.Core.Tasks
                         // Keeps the profile's options that follow its quoted input placeholder,
                         // including its quoted output placeholder, and substitutes them for the
                         // output slot of the result command.
-                        command = COMMAND_GET_RESULT.Replace("\"{1}\"", TextUtil.JustAfter(conversionString[i], "\"{0}\""));
+                        command = COMMAND_GET_RESULT.Replace("\"{1}\"", TextUtil.JustAfter(conversionStrings[i], "\"{0}\""));
                     }
                     else
                     {
@@ -339,7 +339,7 @@ namespace VD.Core.Tasks
 
             using (Stream target = new FileStream(result, FileMode.Create))
             {
-                int number = 0;
+                int partIndex = 0;
 
                 foreach (string fileName in videoStreamFiles)
                 {
@@ -353,7 +353,7 @@ namespace VD.Core.Tasks
                                 // yuv4mpeg starts with a stream header. For every part after the
                                 // first, bytes are skipped up to just past the first "\nFRAME\n"
                                 // match, so only one header remains.
-                                if (number > 0)
+                                if (partIndex > 0)
                                 {
                                     // If the phrase is not found, -1 is returned, and the copy
                                     // starts at offset 0, including that part's header.
@@ -365,7 +365,7 @@ namespace VD.Core.Tasks
                                     CopyStream(target, source, 0);
                                 }
                             }
-                            number++;
+                            partIndex++;
                         }
                         else
                         {
@@ -388,9 +388,9 @@ namespace VD.Core.Tasks
             var buff = new byte[SMALL_BUFFER_SIZE];
             long oldPosition = videoStream.Position;
             int read = videoStream.Read(buff, 0, SMALL_BUFFER_SIZE);
-            string inf = Encoding.ASCII.GetString(buff, 0, read);
-            string width = TextUtil.JustAfter(inf, " W", " ");
-            string height = TextUtil.JustAfter(inf, " H", " ");
+            string header = Encoding.ASCII.GetString(buff, 0, read);
+            string width = TextUtil.JustAfter(header, " W", " ");
+            string height = TextUtil.JustAfter(header, " H", " ");
             var result = new Size(int.Parse(width), int.Parse(height));
             videoStream.Position = oldPosition;
             return result;
@@ -444,7 +444,7 @@ namespace VD.Core.Tasks
             logger.Trace("GetAVStreams");
             audioStreamFiles = new System.Collections.Generic.List<string>();
             videoStreamFiles = new System.Collections.Generic.List<string>();
-            Size maxWidthHeight = default(Size);
+            Size frameSize = default(Size);
             var tempFiles = new System.Collections.Generic.List<string>();
             foreach (Task task in dependsOnList)
             {
@@ -464,18 +464,18 @@ namespace VD.Core.Tasks
                         string destVideo = tempFile + FILE_EXTENSION_VIDEOSTREAM;
                         // Only the first extracted video is measured. Its size is then forced on
                         // the rest so the raw frames can be concatenated.
-                        if (maxWidthHeight.Width == 0)
+                        if (frameSize.Width == 0)
                         {
                             ConvertFile(string.Format(COMMAND_GET_VIDEO, tempFile, string.Empty, destVideo));
                             //в				размеры видео нужно будет использовать при последующей конвертации видео
                             using (Stream videoStream = new FileStream(destVideo, FileMode.Open))
                             {
-                                maxWidthHeight = GetVideoStreamInfo(videoStream);
+                                frameSize = GetVideoStreamInfo(videoStream);
                             }
                         }
                         else
                         {
-                            ConvertFile(string.Format(COMMAND_GET_VIDEO, tempFile, string.Format(SIZE, maxWidthHeight.Width, maxWidthHeight.Height), destVideo));
+                            ConvertFile(string.Format(COMMAND_GET_VIDEO, tempFile, string.Format(SIZE, frameSize.Width, frameSize.Height), destVideo));
                         }
                         audioStreamFiles.Add(destAudio);
                         videoStreamFiles.Add(destVideo);
