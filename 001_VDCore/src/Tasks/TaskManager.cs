@@ -1044,7 +1044,7 @@ namespace VD.Core.Tasks
             }
             catch (Exception ex)
             {
-                logger.DebugException("Unable deserialize ApplicationSettings", ex);
+                logger.DebugException("Unable deserialize Tasks list", ex);
             }
         }
 
