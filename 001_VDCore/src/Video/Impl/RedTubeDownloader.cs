@@ -73,7 +73,7 @@ namespace VD.Core.Video.Impl
 			/// Compares the named parameter against the lowercase hex MD5 of each known label. A
 			/// missing or unmatched value falls through to the default server.
 			/// </summary>
-			private string GetServer(string arg2)
+			private string GetServer(string paramName)
 			{
 				logger.Trace("GetServer");
                 // Every call resets the seek key, so the "fs=" set by the lw branch lasts only
@@ -81,7 +81,7 @@ namespace VD.Core.Video.Impl
                 this.seekString = "start=";
                 var server = string.Empty;
 
-                string l_srcServer = GetParameter(arg2);
+                string l_srcServer = GetParameter(paramName);
 
                 // All eighteen hashes are recomputed on every call. The instance is reused because
                 // ComputeHash resets its state for each input.
@@ -202,26 +202,26 @@ namespace VD.Core.Video.Impl
 			/// id is treated as "1". Only the first seven characters are used, so longer ids are
 			/// not padded and their extra digits are ignored.
 			/// </summary>
-			private string DecodeId(string arg1, bool arg2 = true, string arg3 = ".flv", string arg4 = "")
+			private string DecodeId(string videoId, bool addExtension = true, string extension = ".flv", string subfolder = "")
 			{
 				logger.Trace("DecodeId");
-                string sArg1 = null;
+                string sPaddedId = null;
                 string sFolder = null;
                 int i;
                 string sRealHash = string.Empty;
                 int iBalance;
                 string sStrBalance = null;
                 string s = null;
-                string id = arg1 ?? "";
-                sArg1 = id;
+                string id = videoId ?? "";
+                sPaddedId = id;
                 if (id == "")
-                    sArg1 = "1";
+                    sPaddedId = "1";
                 // The folder is the id divided by 1000, rounded down and zero-padded to seven
                 // digits. For example, 12345 gives folder "0000012" and padded id "0012345".
-                sFolder = Math.Floor(decimal.Parse(sArg1) / 1000).ToString();
-                i = sArg1.Length;
+                sFolder = Math.Floor(decimal.Parse(sPaddedId) / 1000).ToString();
+                i = sPaddedId.Length;
                 for (int j = 1; j <= 7 - i; j++)
-                    sArg1 = "0" + sArg1;
+                    sPaddedId = "0" + sPaddedId;
                 i = sFolder.Length;
                 for (int j = 1; j <= 7 - i; j++)
                     sFolder = "0" + sFolder;
@@ -230,7 +230,7 @@ namespace VD.Core.Video.Impl
                 // Each digit is weighted by its position from 1 to 7. For "0012345" that gives
                 // 0+0+3+8+15+24+35 = 85.
                 for (int k = 0; k <= 6; k++)
-                    iBalance += int.Parse(sArg1[k].ToString()) * (k + 1);
+                    iBalance += int.Parse(sPaddedId[k].ToString()) * (k + 1);
                 sStrBalance = iBalance.ToString();
                 // The weighted sum is then reduced to its digit sum, so 85 becomes 13. The sum is
                 // at most 252, so the result is at most 19. The largest index below is therefore
@@ -244,21 +244,21 @@ namespace VD.Core.Video.Impl
                     s = iBalance.ToString();
                 else
                     s = "0" + iBalance;
-                sRealHash += aRemap[int.Parse(sArg1[3].ToString()) + iBalance + 3];
+                sRealHash += aRemap[int.Parse(sPaddedId[3].ToString()) + iBalance + 3];
                 sRealHash += s[1];
-                sRealHash += aRemap[int.Parse(sArg1[0].ToString()) + iBalance + 2];
-                sRealHash += aRemap[int.Parse(sArg1[2].ToString()) + iBalance + 1];
-                sRealHash += aRemap[int.Parse(sArg1[5].ToString()) + iBalance + 6];
-                sRealHash += aRemap[int.Parse(sArg1[1].ToString()) + iBalance + 5];
+                sRealHash += aRemap[int.Parse(sPaddedId[0].ToString()) + iBalance + 2];
+                sRealHash += aRemap[int.Parse(sPaddedId[2].ToString()) + iBalance + 1];
+                sRealHash += aRemap[int.Parse(sPaddedId[5].ToString()) + iBalance + 6];
+                sRealHash += aRemap[int.Parse(sPaddedId[1].ToString()) + iBalance + 5];
                 sRealHash += s[0];
-                sRealHash += aRemap[int.Parse(sArg1[4].ToString()) + iBalance + 7];
-                sRealHash += aRemap[int.Parse(sArg1[6].ToString()) + iBalance + 4];
+                sRealHash += aRemap[int.Parse(sPaddedId[4].ToString()) + iBalance + 7];
+                sRealHash += aRemap[int.Parse(sPaddedId[6].ToString()) + iBalance + 4];
                 // For the parameter name "vname", the address is the server, then the folder, then
                 // a slash, then the optional subfolder, then the nine-character code and the
                 // extension.
-                var hash = GetServer("vname") + sFolder + "/" + arg4 + sRealHash;
-                if (arg2)
-                    hash += arg3;
+                var hash = GetServer("vname") + sFolder + "/" + subfolder + sRealHash;
+                if (addExtension)
+                    hash += extension;
                 return hash;
             }
 
