@@ -142,17 +142,17 @@ namespace VD.Core.Video.Impl
             return lUrlType.ToUpper().Replace(@".", String.Empty);
         }
 
-        public static string addSourceId(string url, string arg2)
+        public static string addSourceId(string url, string sourceId)
         {
             string lAddSource;
             int lIndex = url.IndexOf(@"?");
             if (lIndex > 0)
             {
-                lAddSource = url.Insert(lIndex + 1, arg2 + @"&");
+                lAddSource = url.Insert(lIndex + 1, sourceId + @"&");
             }
             else
             {
-                lAddSource = url + @"?" + arg2;
+                lAddSource = url + @"?" + sourceId;
             }
 
             return string.Format(@"{0}&posky={1}", lAddSource, RandString.RandId);
@@ -160,8 +160,7 @@ namespace VD.Core.Video.Impl
 
         public override ResourceLocation NormalizeURL(ResourceLocation location)
         {
-            ResourceLocation nlocation = base.NormalizeURL(location);
-            return nlocation;
+            return base.NormalizeURL(location);
         }
 
         private class RandString
@@ -193,7 +192,6 @@ namespace VD.Core.Video.Impl
             /// </summary>
             public static string getString(uint length)
             {
-                string charSet = RandString.charSet;
                 string lResult = string.Empty;
                 Random rnd = new Random();
                 uint counter = 0;
