@@ -23,7 +23,7 @@ namespace VD.Core.Video.Impl {
             videoTitle = GetTitle(pageData);
             Group g = Regex.Match(url, URL_PATTERN).Groups[@"vid"];
             ResourceLocation location = new ResourceLocation(INFO_URL);
-            location.PostData = string.Format(string.Format(INFO_REQUEST_TEMPLATE, g.Value));
+            location.PostData = string.Format(INFO_REQUEST_TEMPLATE, g.Value);
             location.Referer = INFO_URL_REFERRER;
             VideoInfo info = ParseVideoInfo(location);
             if(string.IsNullOrEmpty(videoTitle) && string.IsNullOrEmpty(info.Titile) == false) {

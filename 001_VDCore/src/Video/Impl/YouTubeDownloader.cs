@@ -218,7 +218,7 @@ namespace VD.Core.Video.Impl {
         /// </summary>
         public static ResourceLocation ParseFmtURL(string fmtURL, string playerLocation, bool decodeUrl) {
             logger.Trace("ParseFmtURL");
-            int v;
+            int itag;
             string urlValue;
             int quality;
             VideoStreamTypes streamType;
@@ -249,10 +249,10 @@ namespace VD.Core.Video.Impl {
                 }
 
                 // A non-numeric itag is treated as 5, which FmtDecode maps to standard FLV.
-                if (!int.TryParse(param0, out v)) {
-                    v = 5;
+                if (!int.TryParse(param0, out itag)) {
+                    itag = 5;
                 }
-                quality = FmtDecode(v, out streamType);
+                quality = FmtDecode(itag, out streamType);
             }
             // Response Format: id=length|URL|quality=...&type=...|fallback_host
             else if (!string.IsNullOrEmpty(fmtURL) && fmtURL.StartsWith("url=")) {
@@ -295,7 +295,7 @@ namespace VD.Core.Video.Impl {
                         quality = (int)VideoResolutions.HD720;
                         break;
                     case "medium":
-                        quality = 100;
+                        quality = (int)VideoResolutions.MP4_Low;
                         break;
                     default:
                         quality = (int)VideoResolutions.FLV_Standard;
@@ -327,60 +327,60 @@ namespace VD.Core.Video.Impl {
          * http://forum.doom9.org/showthread.php?t=137026 */
         private static int FmtDecode(int fmtIndex, out VideoStreamTypes streamType) {
             // Unlisted itags fall to the default: quality 1 with FLV type.
-            int newType;
+            int quality;
             switch (fmtIndex) {
                 case 0:
                 case 5:
-                    newType = (int)VideoResolutions.FLV_Standard; //flv		320x240
+                    quality = (int)VideoResolutions.FLV_Standard; //flv		320x240
                     streamType = VideoStreamTypes.FLV;
                     break;
                 case 13:
-                    newType = 1; //3gp		176x144
+                    quality = 1; //3gp		176x144
                     streamType = VideoStreamTypes.ThreeGP;
                     break;
                 case 17:
-                    newType = (int)VideoResolutions.FLV_Low; //3gp		176x144
+                    quality = (int)VideoResolutions.FLV_Low; //3gp		176x144
                     streamType = VideoStreamTypes.ThreeGP;
                     break;
                 case 6:
-                    newType = 103; //flv		480x360 ?
+                    quality = 103; //flv		480x360 ?
                     streamType = VideoStreamTypes.FLV;
                     break;
                 case 34:
-                    newType = 6; //flv		640x360
+                    quality = 6; //flv		640x360
                     streamType = VideoStreamTypes.FLV;
                     break;
                 case 18:
-                    newType = (int)VideoResolutions.MP4_Low; //mp4		480x360
+                    quality = (int)VideoResolutions.MP4_Low; //mp4		480x360
                     streamType = VideoStreamTypes.MP4;
                     break;
                 case 35:
-                    newType = (int)VideoResolutions.FLV_Normal; //flv		854x480
+                    quality = (int)VideoResolutions.FLV_Normal; //flv		854x480
                     streamType = VideoStreamTypes.FLV;
                     break;
                 case 22:
-                    newType = (int)VideoResolutions.HD720; //mp4		1280x720	(1,2Mbits)
+                    quality = (int)VideoResolutions.HD720; //mp4		1280x720	(1,2Mbits)
                     streamType = VideoStreamTypes.MP4;
                     break;
                 case 37:
-                    newType = (int)VideoResolutions.MP4_High; //mp4		1920x1080
+                    quality = (int)VideoResolutions.MP4_High; //mp4		1920x1080
                     streamType = VideoStreamTypes.MP4;
                     break;
                 case 38:
-                    newType = (int)VideoResolutions.Mp4_Max; //mp4		original resolution -> 3072x4096
+                    quality = (int)VideoResolutions.Mp4_Max; //mp4		original resolution -> 3072x4096
                     streamType = VideoStreamTypes.MP4;
                     break;
                 case 36:
-                    newType = 3; //3gp		320x240
+                    quality = 3; //3gp		320x240
                     streamType = VideoStreamTypes.ThreeGP;
                     break;
                 default:
-                   newType = 1;
+                   quality = 1;
                    streamType = VideoStreamTypes.FLV;
                     break;
             }
 
-            return newType;
+            return quality;
         }
         #endregion
 
@@ -396,7 +396,7 @@ namespace VD.Core.Video.Impl {
 
             try {
                 string videoId = Regex.Match(location.URL, URL_PATTERN).Groups["vid"].Value;
-                normalized = String.Format(String.Format(VALID_URLPREFIX, videoId));
+                normalized = String.Format(VALID_URLPREFIX, videoId);
             }
             catch (ArgumentException) {
                 normalized = null;
