@@ -15,10 +15,10 @@ namespace VD.Core.Video.Impl
 
 			// When there is a playlist path, the real address sits in a separate XML document.
 			// Otherwise the file address comes from flashvars, cut at the next ampersand.
-			string defaultVideoURL = TextUtil.JustAfter(pageData, "flashvars.playlistPath = '", "'");
-			if(!string.IsNullOrEmpty(defaultVideoURL))
+			string playlistURL = TextUtil.JustAfter(pageData, "flashvars.playlistPath = '", "'");
+			if(!string.IsNullOrEmpty(playlistURL))
 			{
-				return ParseVideoInfo(new ResourceLocation(defaultVideoURL)).MappedURL;
+				return ParseVideoInfo(new ResourceLocation(playlistURL)).MappedURL;
 			}
 			else
 			{
@@ -32,10 +32,10 @@ namespace VD.Core.Video.Impl
 			string title = TextUtil.JustAfter(pageData, "<h1>", "</h1>");
 			// Only a positive index trims, so a title that starts with the suffix is returned
 			// whole.
-			int setArea = title.IndexOf(" - posted by");
-			if (setArea > 0) 
+			int suffixIndex = title.IndexOf(" - posted by");
+			if (suffixIndex > 0) 
 			{
-				return title.Substring(0, setArea);
+				return title.Substring(0, suffixIndex);
 			}
 			return title;
 		}
