@@ -22,8 +22,7 @@ namespace VD.Core.Video.Impl
             link = link.Replace(".flv", ".mp4");
             string finalLink = TextUtil.JustAfter(link, "file=");
 			finalLink = finalLink.Replace(".flv", ".mp4");
-            ResourceLocation loc = new ResourceLocation(finalLink);
-			return loc;
+			return new ResourceLocation(finalLink);
 		}
 
 		protected override string GetTitle(string pageData)
