@@ -53,7 +53,7 @@ namespace VD.Core.Video.Impl
 
         protected override string GetTitle(string pageData)
         {
-            return TextUtil.JustAfter(pageData, @"<meta name=""title"" content=""", @""""); ;
+            return TextUtil.JustAfter(pageData, @"<meta name=""title"" content=""", @"""");
         }
 
         public override ResourceLocation NormalizeURL(ResourceLocation location)
@@ -152,8 +152,8 @@ namespace VD.Core.Video.Impl
             string resultFileID = string.Empty;
             for (int i = 0; i < fileKeyMass.Length - 1; i++)
             {
-                int tmp = int.Parse(fileKeyMass[i]);
-                resultFileID += fileIDMixString[tmp];
+                int mixIndex = int.Parse(fileKeyMass[i]);
+                resultFileID += fileIDMixString[mixIndex];
             }
             return resultFileID;
         }
