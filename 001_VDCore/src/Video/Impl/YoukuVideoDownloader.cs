@@ -43,8 +43,8 @@ namespace VD.Core.Video.Impl
         protected override ResourceLocation ResolveVideoURL(string url, string pageData, out string videoTitle, out ResourceLocation[] mirrors)
         {
             //http://v.youku.com/player/getPlayList/VideoIDS/XMjQ0Njg2ODc2/timezone/+08/version/5/source/video?n=3&ran=7879&r=125&password=&ts=1303262277&ypp=0&ctype=10&ev=1
-            string flvHandlerID = TextUtil.JustAfter(pageData, @"var videoId = '", @"'");
-            string infoUrl = string.Format(INFO_URL_TEMPLATE, flvHandlerID);
+            string videoId = TextUtil.JustAfter(pageData, @"var videoId = '", @"'");
+            string infoUrl = string.Format(INFO_URL_TEMPLATE, videoId);
             videoTitle = GetTitle(pageData);
             string videoInfoPage = GetData(new ResourceLocation(infoUrl));
 
