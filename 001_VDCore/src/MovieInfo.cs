@@ -58,7 +58,7 @@ namespace VD.Core
         /// browse-ready.
         /// </summary>
         [XmlIgnore]
-        public bool IsGoup
+        public bool IsGroup
         {
             get
             {
@@ -74,7 +74,7 @@ namespace VD.Core
         {
             get
             {
-                return !IsGoup && !string.IsNullOrEmpty(LinkUrl);
+                return !IsGroup && !string.IsNullOrEmpty(LinkUrl);
             }
         }
 
@@ -86,7 +86,7 @@ namespace VD.Core
 		{
 			get
 			{
-				return !IsGoup && !string.IsNullOrEmpty(EmbedUrl);
+				return !IsGroup && !string.IsNullOrEmpty(EmbedUrl);
 			}
 		}
 
