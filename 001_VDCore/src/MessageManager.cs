@@ -29,11 +29,11 @@ namespace VD.Core
         {
             get
             {
-                return this.messages;
+                return messages;
             }
             set
             {
-                this.messages = value;
+                messages = value;
             }
         }
 
@@ -56,21 +56,21 @@ namespace VD.Core
             {
                 // The folder is created on each read if it is missing. A failure is only logged,
                 // so the returned path may not exist.
-                string tempDirectory = System.IO.Path.Combine(
+                string folder = System.IO.Path.Combine(
                     System.Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "TelmeLin");
                 
                 try
                 {
-                    if (!System.IO.Directory.Exists(tempDirectory))
-                        System.IO.Directory.CreateDirectory(tempDirectory);
+                    if (!System.IO.Directory.Exists(folder))
+                        System.IO.Directory.CreateDirectory(folder);
                 }
                 catch (Exception ex)
                 {
                     logger.DebugException("Unable to create LocalAppData folder", ex);
                 }
 
-                logger.Trace(string.Format("LocalAppData={0}", tempDirectory));
-                return tempDirectory;
+                logger.Trace(string.Format("LocalAppData={0}", folder));
+                return folder;
             }
         }
 
