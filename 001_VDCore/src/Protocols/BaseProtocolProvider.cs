@@ -35,9 +35,9 @@ namespace VD.Core.Protocols
 			IHttpFtpProtocolParameters httpProtocolParameters = HttpFtpProtocolExtension.ProtocolParameters;
 			if (httpProtocolParameters.UseProxy)
 			{
-				WebProxy wp = new WebProxy(httpProtocolParameters.ProxyAddress, httpProtocolParameters.ProxyPort);
-				wp.BypassProxyOnLocal = httpProtocolParameters.ProxyByPassOnLocal;
-				request.Proxy = wp;
+				WebProxy proxy = new WebProxy(httpProtocolParameters.ProxyAddress, httpProtocolParameters.ProxyPort);
+				proxy.BypassProxyOnLocal = httpProtocolParameters.ProxyByPassOnLocal;
+				request.Proxy = proxy;
 				// Credentials are attached only when a user name is set; password and domain alone
 				// are ignored.
 				if (!String.IsNullOrEmpty(httpProtocolParameters.ProxyUserName))

@@ -83,10 +83,10 @@ namespace VD.Core.Protocols
 				// The charset is taken from the Content-Type, e.g. "text/html; charset=utf-8"
 				// gives "utf-8"; an unknown or missing name falls back to the reader's default
 				// encoding.
-				string ct = TextUtil.JustAfter(contentType, "charset=", ";");
+				string charset = TextUtil.JustAfter(contentType, "charset=", ";");
 				Encoding enc = null;
 				try {
-					enc = Encoding.GetEncoding(ct);
+					enc = Encoding.GetEncoding(charset);
 				} catch {
 					enc = null;
 				}
