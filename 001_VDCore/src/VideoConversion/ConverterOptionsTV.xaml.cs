@@ -7,14 +7,13 @@ using NLog;
 using Microsoft.Win32;
 using VD.Core.VideoConversion;
 using VD.Core;
-using System.Windows.Markup;
 
 namespace VD.Core.VideoConversion
 {
 	/// <summary>
 	/// Interaction logic for ConverterOptionsTV.xaml
 	/// </summary>
-	public partial class ConverterOptionsTV : ConverterOptions, IComponentConnector
+	public partial class ConverterOptionsTV : ConverterOptions
 	{
 
 		/// <summary>
