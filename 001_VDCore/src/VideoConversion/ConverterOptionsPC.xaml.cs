@@ -53,7 +53,7 @@ namespace VD.Core.VideoConversion
             // An empty bitrate box leaves 0, which later means unset: 128k for audio and the
             // quality tiers for video. Any invalid input shows a message and returns null without
             // building a profile.
-            int vbitrate = 0, abitrate = 0; ;
+            int vbitrate = 0, abitrate = 0;
             if (!String.IsNullOrEmpty(txtVBitrate.Text) && !Int32.TryParse(txtVBitrate.Text, out vbitrate))
             {
                 // Invalid Bitrate Value
@@ -82,7 +82,7 @@ namespace VD.Core.VideoConversion
                 profile.AudioBitrate = abitrate;
             }
 
-            int height = 0, width = 0; ;
+            int height = 0, width = 0;
             // TryParse leaves 0 on failure, so an empty box passes as 0 and keeps the source size,
             // while non-numeric text is rejected. Because of the || short-circuit, the emptiness
             // test runs only when TryParse fails.
@@ -376,11 +376,11 @@ namespace VD.Core.VideoConversion
             return fileName;
         }
 
-        private static string ComposeWatermarkPos(ItemPosition? watermartPosition)
+        private static string ComposeWatermarkPos(ItemPosition? watermarkPosition)
         {
-            if(watermartPosition != null)
+            if(watermarkPosition != null)
             {
-                switch(watermartPosition.Value)
+                switch(watermarkPosition.Value)
                 {
                     // W and H are the main video size, w and h the overlay's. Left and top
                     // positions sit 5 pixels in, while right and bottom ones sit flush with the
@@ -542,18 +542,16 @@ namespace VD.Core.VideoConversion
         private void cbFileFormat_SelectionChanged(object sender, SelectionChangedEventArgs eventArgs)
         {
             var format = SelectedFormat;
-            var audio = SelectedAudioCodec;
 
             var ogg = (format == "ogg");
             var mpeg = (format == "mpeg");
-            var wmv = (format == "wmv");
             
-            var mpg = (format == "mp3");
+            var mp3 = (format == "mp3");
 
             // mp3 forces "No video" and mpeg forces mpeg1video. Setting cbCodec fires
             // cbCodec_SelectionChanged, which disables the size boxes for noVideo. Ogg re-enables
             // them because its command line still uses the frame size.
-            if (mpg)
+            if (mp3)
             {
                 cbCodec.SelectedValue = "noVideo";
             }
@@ -577,7 +575,7 @@ namespace VD.Core.VideoConversion
         {
             string audioCodec = SelectedAudioCodec;
 
-            bool ack = true;
+            bool compatible = true;
             
             // mpeg takes only MP3, MP2 or no audio. mp4 and m4v reject Vorbis audio and the wmv2
             // and msmpeg4v2 video codecs. Other formats are not checked. Every clash found shows
@@ -589,7 +587,7 @@ namespace VD.Core.VideoConversion
                         audioCodec == "mp2" ||
                         audioCodec == "noAudio"))
                     {
-                        ack = false;
+                        compatible = false;
                         // Invalid Audio Codec
                         System.Windows.MessageBox.Show(LocExtension.GetString("MPEG_Inavid_ACodec"),
                            LocExtension.GetString("ApplicationName"),
@@ -601,7 +599,7 @@ namespace VD.Core.VideoConversion
                 case "mp4":
                     if (audioCodec == "libvorbis")
                     {
-                        ack = false;
+                        compatible = false;
                         // Invalid Audio Codec
                         System.Windows.MessageBox.Show(LocExtension.GetString("MP4_Inavid_ACodec"),
                            LocExtension.GetString("ApplicationName"),
@@ -612,7 +610,7 @@ namespace VD.Core.VideoConversion
                     if ((SelectedVideoCodec == "wmv2") ||
                         (SelectedVideoCodec == "msmpeg4v2"))
                     {
-                        ack = false;
+                        compatible = false;
                         // Invalid Video Codec
                         System.Windows.MessageBox.Show(LocExtension.GetString("MP4_Inavid_VCodec"),
                            LocExtension.GetString("ApplicationName"),
@@ -624,7 +622,7 @@ namespace VD.Core.VideoConversion
                 case "m4v":
                     if (audioCodec == "libvorbis")
                     {
-                        ack = false;
+                        compatible = false;
                         // Invalid Audio Codec
                         System.Windows.MessageBox.Show(LocExtension.GetString("M4V_Inavid_ACodec"),
                            LocExtension.GetString("ApplicationName"),
@@ -635,7 +633,7 @@ namespace VD.Core.VideoConversion
                     if ((SelectedVideoCodec == "wmv2") ||
                         (SelectedVideoCodec == "msmpeg4v2"))
                     {
-                        ack = false;
+                        compatible = false;
                         // Invalid Video Codec
                         System.Windows.MessageBox.Show(LocExtension.GetString("M4V_Inavid_VCodec"),
                            LocExtension.GetString("ApplicationName"),
@@ -645,7 +643,7 @@ namespace VD.Core.VideoConversion
                     break;
             }
 
-            return ack;
+            return compatible;
         }
 
         private string SelectedFormat
