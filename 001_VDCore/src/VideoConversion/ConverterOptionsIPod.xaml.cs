@@ -43,13 +43,13 @@ namespace VD.Core.VideoConversion
 		public override VideoConversionProfile ConversionProfile(string profileName)
 		{
 			// Only device, name and mp4 format are set; other fields keep their defaults.
-			VideoConversionProfile tmp = new VideoConversionProfile();
+			VideoConversionProfile profile = new VideoConversionProfile();
 
-			tmp.TargetDevice = TargetDevice;
-			tmp.Name = profileName;
-			tmp.FileFormat = "mp4";
+			profile.TargetDevice = TargetDevice;
+			profile.Name = profileName;
+			profile.FileFormat = "mp4";
 
-			return tmp;
+			return profile;
 		}
 
 		public override VideoConversionProfile.TargetDevices TargetDevice

@@ -39,11 +39,7 @@ namespace VD.Core.VideoConversion
 		/// </summary>
 		public static string[] GetConversionString(Core.VideoConversionProfile profile)
 		{
-            string[] result = (new String[1]);
-
-            result[0] = CMD_LINE.Replace("[vol]", String.Format("-vol {0}", profile.VolumeLevel));
-
-			return result;
+			return new string[] { CMD_LINE.Replace("[vol]", String.Format("-vol {0}", profile.VolumeLevel)) };
 		}
 
 		public override VideoConversionProfile.TargetDevices TargetDevice
