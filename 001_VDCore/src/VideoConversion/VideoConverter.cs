@@ -44,7 +44,7 @@ namespace VD.Core.VideoConversion
 		{
 			string dir = Path.GetDirectoryName(targetFileName);
 			bool deleteSource = false;
-			int er = 1;
+			int exitCode = 1;
 			string conversionParameters = string.Empty;
 			// Files registered under this identity, such as logo images, are removed together in
 			// finally.
@@ -65,10 +65,10 @@ namespace VD.Core.VideoConversion
 					conversionParameters = string.Format(conversionString, srcFileName, tempTarget);
 
 					// handle logos
-					string jpg = TextUtil.JustAfter(conversionString, "-vf \"movie='", "' [logo");
-					if (!string.IsNullOrEmpty(jpg))
+					string logoFile = TextUtil.JustAfter(conversionString, "-vf \"movie='", "' [logo");
+					if (!string.IsNullOrEmpty(logoFile))
 					{
-						GarbageFileManager.Instance.AddFile(Path.Combine(fmgDir, jpg), identity);
+						GarbageFileManager.Instance.AddFile(Path.Combine(fmgDir, logoFile), identity);
 					}
 
 					string executablePath = Path.Combine(Path.GetDirectoryName(System.Windows.Forms.Application.ExecutablePath), FFMPEG_FILE);
@@ -83,7 +83,6 @@ namespace VD.Core.VideoConversion
 						using (shellProcess = Process.Start(startInfo))
 						{
 							StreamReader sError = shellProcess.StandardError;
-							StreamReader sOut = shellProcess.StandardOutput;
 							// ffmpeg writes its log to stderr. It is read to the end before
 							// WaitForExit, and the text is kept for the error report.
 							do
@@ -92,10 +91,10 @@ namespace VD.Core.VideoConversion
 								log.AppendLine(line);
 							} while (!sError.EndOfStream);
 							shellProcess.WaitForExit();
-							er = shellProcess.ExitCode;
+							exitCode = shellProcess.ExitCode;
 							// A failed pass removes its temporary output and moves on to the next
 							// string, leaving the target as it was.
-							if (er != 0)
+							if (exitCode != 0)
 							{
 								try
 								{
@@ -137,7 +136,7 @@ namespace VD.Core.VideoConversion
 			}
 			catch (Exception ex)
 			{
-				er = 1;
+				exitCode = 1;
 				logger.DebugException("Unable to convert file", ex);
 				VD.Core.ErrorManagement.LogManager.Instance.Add(new LogItem()
 				{
@@ -160,7 +159,7 @@ namespace VD.Core.VideoConversion
 					logger.TraceException("Unable to delete temp file", dex);
 				}
 			}
-			if (er != 0)
+			if (exitCode != 0)
 			{
 				FFMpegException ex = new FFMpegException(LocExtension.GetString("ConversionErrorOccured"));
 				ex.FFmpegLog = log.ToString();
@@ -246,8 +245,7 @@ namespace VD.Core.VideoConversion
 					}
 				} while (!sError.EndOfStream);
 				shellProcess.WaitForExit();
-				int er = shellProcess.ExitCode;
-				if (er == 0)
+				if (shellProcess.ExitCode == 0)
 				{
 					// Files are returned only on exit code 0. Any other exit code gives an empty
 					// array, with duration set to whatever was parsed.
