@@ -568,11 +568,11 @@ namespace VD.Core.VideoConversion
                         string dec = eh.Decrypt(fs);
 
                         XmlSerializer ser = new XmlSerializer(typeof(VideoConversionProfile));
-                        object d = ser.Deserialize(new StringReader(dec));
-                        if (d != null)
+                        object deserialized = ser.Deserialize(new StringReader(dec));
+                        if (deserialized != null)
                         {
                             
-                            resultProfile = (VideoConversionProfile)d;
+                            resultProfile = (VideoConversionProfile)deserialized;
                         }
                     }
                 }
@@ -631,19 +631,19 @@ namespace VD.Core.VideoConversion
             get
             {
                 logger.Trace("ProfilesLocation get");
-                string fileName = Path.Combine(Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData), "TelmeLin"), ApplicationSettings.Instance.ProfilesFolder);
+                string folder = Path.Combine(Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData), "TelmeLin"), ApplicationSettings.Instance.ProfilesFolder);
                 try
                 {
-                    if (!Directory.Exists(fileName))
+                    if (!Directory.Exists(folder))
                     {
-                        Directory.CreateDirectory(fileName);
+                        Directory.CreateDirectory(folder);
                     }
                 }
                 catch (Exception ex)
                 {
                     logger.DebugException("Unable to create profiles folder", ex);
                 }
-                return fileName;
+                return folder;
             }
         }
 
