@@ -43,7 +43,7 @@ namespace VD.Core.VideoConversion
                 AudioCodec = "libmp3lame",
                 TargetDevice = VideoConversionProfile.TargetDevices.Computer,
                 AudioBitrate = 196,
-                PreferedQuality = 1000,
+                PreferedQuality = (int)VideoQuality.High,
                 Width = 1920,
                 Height = 1080,
                 TryOriginal = true,
@@ -59,7 +59,7 @@ namespace VD.Core.VideoConversion
                 AudioCodec = "libmp3lame",
                 TargetDevice = VideoConversionProfile.TargetDevices.Computer,
                 AudioBitrate = 128,
-                PreferedQuality = 100,
+                PreferedQuality = (int)VideoQuality.Normal,
                 Width = 426,
                 Height = 240,
                 TryOriginal = true,
@@ -75,7 +75,7 @@ namespace VD.Core.VideoConversion
                 AudioCodec = "libmp3lame",
                 TargetDevice = VideoConversionProfile.TargetDevices.Computer,
                 AudioBitrate = 192,
-                PreferedQuality=100
+                PreferedQuality = (int)VideoQuality.Normal
             });
             simpleProfilesList.Add(new VideoConversionProfile
             {
@@ -87,7 +87,7 @@ namespace VD.Core.VideoConversion
                 AudioCodec = "libmp3lame",
                 TargetDevice = VideoConversionProfile.TargetDevices.Computer,
                 AudioBitrate = 128,
-                PreferedQuality = 1
+                PreferedQuality = (int)VideoQuality.Low
             });
         }
 
@@ -124,7 +124,7 @@ namespace VD.Core.VideoConversion
                 CreationDate = new DateTime(2010, 6, 1),
                 FileFormat = "flv",
                 TargetDevice = VideoConversionProfile.TargetDevices.Original,
-                PreferedQuality = 1
+                PreferedQuality = (int)VideoQuality.Low
             });
             defaultProfiles.Add(new VideoConversionProfile
             {
@@ -136,7 +136,7 @@ namespace VD.Core.VideoConversion
                 AudioCodec = "libmp3lame",
                 TargetDevice = VideoConversionProfile.TargetDevices.Computer,
                 AudioBitrate = 128,
-                PreferedQuality = 100
+                PreferedQuality = (int)VideoQuality.Normal
             });
             defaultProfiles.Add(new VideoConversionProfile
             {
@@ -150,7 +150,7 @@ namespace VD.Core.VideoConversion
                 Height = 480,
                 TargetDevice = VideoConversionProfile.TargetDevices.Computer,
                 AudioBitrate = 128,
-                PreferedQuality = 100
+                PreferedQuality = (int)VideoQuality.Normal
             });
             defaultProfiles.Add(new VideoConversionProfile
             {
@@ -164,7 +164,7 @@ namespace VD.Core.VideoConversion
                 Height = 240,
                 TargetDevice = VideoConversionProfile.TargetDevices.Computer,
                 AudioBitrate = 128,
-                PreferedQuality = 1
+                PreferedQuality = (int)VideoQuality.Low
             });
             defaultProfiles.Add(new VideoConversionProfile
             {
@@ -179,7 +179,7 @@ namespace VD.Core.VideoConversion
                 TargetDevice = VideoConversionProfile.TargetDevices.Computer,
                 AudioBitrate = 64,
                 VideoBitrate = 256,
-                PreferedQuality = 1
+                PreferedQuality = (int)VideoQuality.Low
             });
             defaultProfiles.Add(new VideoConversionProfile
             {
@@ -188,7 +188,7 @@ namespace VD.Core.VideoConversion
                 CreationDate = new DateTime(2010, 9, 24),
                 FileFormat = "mp4",
                 TargetDevice = VideoConversionProfile.TargetDevices.iPhone,
-                PreferedQuality = 1
+                PreferedQuality = (int)VideoQuality.Low
             });
             defaultProfiles.Add(new VideoConversionProfile
             {
@@ -197,7 +197,7 @@ namespace VD.Core.VideoConversion
                 CreationDate = new DateTime(2010, 9, 24),
                 FileFormat = "mp4",
                 TargetDevice = VideoConversionProfile.TargetDevices.iPad,
-                PreferedQuality = 100
+                PreferedQuality = (int)VideoQuality.Normal
             });
             defaultProfiles.Add(new VideoConversionProfile
             {
@@ -206,7 +206,7 @@ namespace VD.Core.VideoConversion
                 CreationDate = new DateTime(2010, 6, 1),
                 FileFormat = "mp4",
                 TargetDevice = VideoConversionProfile.TargetDevices.PSP,
-                PreferedQuality = 1
+                PreferedQuality = (int)VideoQuality.Low
             });
             defaultProfiles.Add(new VideoConversionProfile
             {
@@ -215,7 +215,7 @@ namespace VD.Core.VideoConversion
                 CreationDate = new DateTime(2010, 9, 24),
                 FileFormat = "mp4",
                 TargetDevice = VideoConversionProfile.TargetDevices.Nokia,
-                PreferedQuality = 1
+                PreferedQuality = (int)VideoQuality.Low
             });
             defaultProfiles.Add(new VideoConversionProfile
             {
@@ -227,7 +227,7 @@ namespace VD.Core.VideoConversion
                 AudioCodec = "mp2",
                 TargetDevice = VideoConversionProfile.TargetDevices.Computer,
                 AudioBitrate = 128,
-                PreferedQuality = 100
+                PreferedQuality = (int)VideoQuality.Normal
             });
             defaultProfiles.Add(new VideoConversionProfile
             {
@@ -239,7 +239,7 @@ namespace VD.Core.VideoConversion
                 AudioCodec = "libmp3lame",
                 TargetDevice = VideoConversionProfile.TargetDevices.Computer,
                 AudioBitrate = 128,
-                PreferedQuality = 1
+                PreferedQuality = (int)VideoQuality.Low
             });
 
             defaultProfiles.Add(new VideoConversionProfile
@@ -249,7 +249,7 @@ namespace VD.Core.VideoConversion
                 CreationDate = new DateTime(2010, 6, 1),
                 FileFormat = "3gp",
                 TargetDevice = VideoConversionProfile.TargetDevices.ThreeGP,
-                PreferedQuality = 1
+                PreferedQuality = (int)VideoQuality.Low
             });
             defaultProfiles.Add(new VideoConversionProfile
             {
@@ -259,7 +259,7 @@ namespace VD.Core.VideoConversion
                 FileFormat = "mpg",
                 TargetDevice = VideoConversionProfile.TargetDevices.TV,
                 Preset = "pal-vcd",
-                PreferedQuality = 1
+                PreferedQuality = (int)VideoQuality.Low
             });
             defaultProfiles.Add(new VideoConversionProfile
             {
@@ -269,7 +269,7 @@ namespace VD.Core.VideoConversion
                 FileFormat = "mpg",
                 TargetDevice = VideoConversionProfile.TargetDevices.TV,
                 Preset = "ntsc-vcd",
-                PreferedQuality = 1
+                PreferedQuality = (int)VideoQuality.Low
             });
             defaultProfiles.Add(new VideoConversionProfile
             {
@@ -279,7 +279,7 @@ namespace VD.Core.VideoConversion
                 FileFormat = "mpg",
                 TargetDevice = VideoConversionProfile.TargetDevices.TV,
                 Preset = "pal-svcd",
-                PreferedQuality = 1
+                PreferedQuality = (int)VideoQuality.Low
             });
             defaultProfiles.Add(new VideoConversionProfile
             {
@@ -289,7 +289,7 @@ namespace VD.Core.VideoConversion
                 FileFormat = "mpg",
                 TargetDevice = VideoConversionProfile.TargetDevices.TV,
                 Preset = "ntsc-svcd",
-                PreferedQuality = 1
+                PreferedQuality = (int)VideoQuality.Low
             });
             defaultProfiles.Add(new VideoConversionProfile
             {
@@ -299,7 +299,7 @@ namespace VD.Core.VideoConversion
                 FileFormat = "mpg",
                 TargetDevice = VideoConversionProfile.TargetDevices.TV,
                 Preset = "pal-dvd",
-                PreferedQuality = 1
+                PreferedQuality = (int)VideoQuality.Low
             });
             defaultProfiles.Add(new VideoConversionProfile
             {
@@ -309,7 +309,7 @@ namespace VD.Core.VideoConversion
                 FileFormat = "mpg",
                 TargetDevice = VideoConversionProfile.TargetDevices.TV,
                 Preset = "ntsc-dvd",
-                PreferedQuality = 1
+                PreferedQuality = (int)VideoQuality.Low
             });
 
             // add extra platform profiles if available
@@ -330,7 +330,7 @@ namespace VD.Core.VideoConversion
                     CreationDate = new DateTime(2010, 7, 2),
                     FileFormat = "avi",
                     TargetDevice = VideoConversionProfile.TargetDevices.Wii,
-                    PreferedQuality = 100
+                    PreferedQuality = (int)VideoQuality.Normal
                 });
                 // The Zune entry uses the Wii target device, so it converts through the same
                 // branch of GetConversionString as Wii.
@@ -341,7 +341,7 @@ namespace VD.Core.VideoConversion
                     CreationDate = new DateTime(2010, 7, 2),
                     FileFormat = "avi",
                     TargetDevice = VideoConversionProfile.TargetDevices.Wii,
-                    PreferedQuality = 100
+                    PreferedQuality = (int)VideoQuality.Normal
                 });
                 targetList.Add(new VideoConversionProfile
                 {
@@ -350,7 +350,7 @@ namespace VD.Core.VideoConversion
                     CreationDate = new DateTime(2010, 7, 2),
                     FileFormat = "mp4",
                     TargetDevice = VideoConversionProfile.TargetDevices.XBox360,
-                    PreferedQuality = 1000
+                    PreferedQuality = (int)VideoQuality.High
                 });
                 targetList.Add(new VideoConversionProfile
                 {
@@ -362,7 +362,7 @@ namespace VD.Core.VideoConversion
                     AudioCodec = "libmp3lame",
                     TargetDevice = VideoConversionProfile.TargetDevices.Computer,
                     AudioBitrate = 128,
-                    PreferedQuality = 1000,
+                    PreferedQuality = (int)VideoQuality.High,
                     Width = 1280,
                     Height = 720
 
@@ -377,7 +377,7 @@ namespace VD.Core.VideoConversion
                     AudioCodec = "libmp3lame",
                     TargetDevice = VideoConversionProfile.TargetDevices.Computer,
                     AudioBitrate = 128,
-                    PreferedQuality = 1000,
+                    PreferedQuality = (int)VideoQuality.High,
                     Width = 1920,
                     Height = 1080
 
@@ -392,7 +392,7 @@ namespace VD.Core.VideoConversion
                     AudioCodec = "libmp3lame",
                     TargetDevice = VideoConversionProfile.TargetDevices.Computer,
                     AudioBitrate = 128,
-                    PreferedQuality = 1000,
+                    PreferedQuality = (int)VideoQuality.High,
                     Width = 1280,
                     Height = 720
 
@@ -407,7 +407,7 @@ namespace VD.Core.VideoConversion
                     AudioCodec = "libmp3lame",
                     TargetDevice = VideoConversionProfile.TargetDevices.Computer,
                     AudioBitrate = 128,
-                    PreferedQuality = 1000,
+                    PreferedQuality = (int)VideoQuality.High,
                     Width = 1920,
                     Height = 1080
                 });

@@ -35,7 +35,7 @@ namespace VD.Core.VideoConversion
             string result;
             // A preferred quality below 100 selects the small 384x288, 230k mono variant; 100 and
             // above use the 750k stereo template.
-            if (profile.PreferedQuality < 100)
+            if (profile.PreferedQuality < (int)VideoQuality.Normal)
             {
                 // Only [vol] is filled here. The {0} input path and {1} output path stay in the
                 // returned string for the caller to format.

@@ -26,7 +26,7 @@ namespace VD.Core.VideoConversion
 
 			// Quality below 100 selects the 320x240 line and 100 or above selects 640x480, so 99
 			// gives low resolution.
-			if (profile.PreferedQuality < 100)
+			if (profile.PreferedQuality < (int)VideoQuality.Normal)
 			{
 				// Only the [vol] marker is filled here. {0} (input path) and {1} (output path)
 				// stay unfilled.

@@ -470,13 +470,13 @@ namespace VD.Core.VideoConversion
                 // With no bitrate set, PreferedQuality picks a tier: below 100, below 1000, or
                 // anything higher. Each tier has its own quantiser range and rate cap, and the top
                 // tier sets -b 2500k for every codec.
-                if (quality < 100)
+                if (quality < (int)VideoQuality.Normal)
                 {
                     return (videoCodec == "mpeg1video") ?
                            " -qmin 2 -qmax 28 -qdiff 4 -b 1M -crf 22 -minrate 0k -maxrate 1M -bufsize 1M" :
                            " -qmin 2 -qmax 28 -qdiff 4 -crf 22 -minrate 0k -maxrate 1M -bufsize 1M";
                 }
-                else if (quality < 1000)
+                else if (quality < (int)VideoQuality.High)
                 {
                     return (videoCodec == "mpeg1video") ?
                            " -qmin 5 -qmax 31 -qdiff 4 -b 2M -crf 18 -minrate 0k -maxrate 2M -bufsize 2M" :
