@@ -26,7 +26,7 @@ namespace VD.Core.VideoConversion
 
 			// Quality below 100 selects the 320x240 line and 100 or above selects 640x480, so 99
 			// gives low resolution.
-			if (profile.PreferedQuality < 100)
+			if (profile.PreferedQuality < (int)VideoQuality.Normal)
 			{
 				// Only the [vol] marker is filled here. {0} (input path) and {1} (output path)
 				// stay unfilled.
@@ -43,13 +43,13 @@ namespace VD.Core.VideoConversion
 		public override VideoConversionProfile ConversionProfile(string profileName)
 		{
 			// Only device, name and mp4 format are set; other fields keep their defaults.
-			VideoConversionProfile tmp = new VideoConversionProfile();
+			VideoConversionProfile profile = new VideoConversionProfile();
 
-			tmp.TargetDevice = TargetDevice;
-			tmp.Name = profileName;
-			tmp.FileFormat = "mp4";
+			profile.TargetDevice = TargetDevice;
+			profile.Name = profileName;
+			profile.FileFormat = "mp4";
 
-			return tmp;
+			return profile;
 		}
 
 		public override VideoConversionProfile.TargetDevices TargetDevice
