@@ -132,9 +132,9 @@ namespace VD.Core.Tasks
         protected VideoConversionProfile conversionProfile;
 
         /// <summary>
-        /// 0x7FFFFFFF is Int32.MaxValue, the same as the PriorityIndexProperty default.
+        /// The same as the PriorityIndexProperty default.
         /// </summary>
-        private Int32 priorityIndex = 0x7FFFFFFF;
+        private Int32 priorityIndex = Int32.MaxValue;
 
         public Int32 PriorityIndex
         {
