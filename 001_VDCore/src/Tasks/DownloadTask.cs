@@ -1484,13 +1484,10 @@ namespace VD.Core.Tasks
 
 		public void VideoResourceInfoRenew()
 		{
-            long timeDiff;
-            DateTime srvRenewChecked = DateTime.Now;
-            // 600000000 ticks of 100 ns are 60 seconds, so resource info older than a minute, or a
-            // task with no mirrors yet, is fetched again.
-            timeDiff = srvRenewChecked.Ticks - this.VideoResourceInfo.Timestamp.Ticks;
+            // Resource info older than a minute, or a task with no mirrors yet, is fetched again.
+            long timeDiff = DateTime.Now.Ticks - this.VideoResourceInfo.Timestamp.Ticks;
 
-            if (timeDiff >= 600000000 || Mirrors == null)
+            if (timeDiff >= TimeSpan.TicksPerMinute || Mirrors == null)
 			{
 				SetVideoResourceInfo(VideoPageURL);
 				UpdateMirrors();
