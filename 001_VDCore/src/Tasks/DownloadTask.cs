@@ -1331,17 +1331,14 @@ namespace VD.Core.Tasks
 			logger.Trace("AddedDownloadToCache");
 			if (Status != TaskStatus.EndedWithError)
 			{
-				int quality = -1;
 				string title = null;
 				// trying to get updated title
 				Dispatcher.Invoke((ThreadStart) delegate
 				                                	{
 														title = this.VideoResourceInfo.Title;
-				                                		quality = OutputProfile.PreferedQuality;
-				                                		VideoCache c = VideoCache.Instance;
 				                                		// The last argument is true when the transferred
 				                                		// bytes differ from the expected total.
-				                                		c.AddToCache(VideoPageURL, filePath, title, this.conversionProfile.PreferedQuality, totalTransfer != totalTransfered);
+				                                		VideoCache.Instance.AddToCache(VideoPageURL, filePath, title, this.conversionProfile.PreferedQuality, totalTransfer != totalTransfered);
 				                                	});
 			}
 		}
