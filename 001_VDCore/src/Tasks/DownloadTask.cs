@@ -628,7 +628,7 @@ namespace VD.Core.Tasks
 
 		private void StartSegments(Stream inputStream)
 		{
-			logger.Trace(string.Format("StartSegments"));
+			logger.Trace("StartSegments");
             AllocLocalFile(ExpectedFileSize);
 
             	CalculatedSegment[] csegments;
@@ -1430,7 +1430,7 @@ namespace VD.Core.Tasks
 		[XmlIgnore]
 		public bool IsFromCache
 		{
-			get { return !(cacheItem == null); }
+			get { return cacheItem != null; }
 		}
 
 		public DownloadTaskState GetState()
