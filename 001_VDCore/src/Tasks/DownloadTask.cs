@@ -1593,16 +1593,16 @@ namespace VD.Core.Tasks
                         if (match.Success)
                         {
                             Decimal percent = Decimal.Parse(match.Groups["completness"].Value, CultureInfo.InvariantCulture.NumberFormat);
-                            Decimal downloadedBytes = Decimal.Parse(match.Groups["downloadedBytes"].Value, CultureInfo.InvariantCulture.NumberFormat);
+                            Decimal downloadedKilobytes = Decimal.Parse(match.Groups["downloadedBytes"].Value, CultureInfo.InvariantCulture.NumberFormat);
 
                             // The downloadedBytes group is taken as kilobytes. For example, 512.0
                             // at 25.0% gives 524288 bytes, and the total is estimated as
                             // 524288*100/25 = 2097152. At 0% the previous EndPosition is kept.
-                            long realVal = (long)(downloadedBytes*1024);
+                            long downloadedBytes = (long)(downloadedKilobytes*1024);
                             if(percent > 0)
-                                infoSegment.EndPosition = (long)((realVal*100)/percent);
+                                infoSegment.EndPosition = (long)((downloadedBytes*100)/percent);
 
-                            infoSegment.SetStartPosition(realVal);
+                            infoSegment.SetStartPosition(downloadedBytes);
                             
                             UpdateProcessState(TaskStatus.Downloading);
 
