@@ -628,7 +628,7 @@ namespace VD.Core.Tasks
 
 		private void StartSegments(Stream inputStream)
 		{
-			logger.Trace(string.Format("StartSegments"));
+			logger.Trace("StartSegments");
             AllocLocalFile(ExpectedFileSize);
 
             	CalculatedSegment[] csegments;
@@ -1331,17 +1331,14 @@ namespace VD.Core.Tasks
 			logger.Trace("AddedDownloadToCache");
 			if (Status != TaskStatus.EndedWithError)
 			{
-				int quality = -1;
 				string title = null;
 				// trying to get updated title
 				Dispatcher.Invoke((ThreadStart) delegate
 				                                	{
 														title = this.VideoResourceInfo.Title;
-				                                		quality = OutputProfile.PreferedQuality;
-				                                		VideoCache c = VideoCache.Instance;
 				                                		// The last argument is true when the transferred
 				                                		// bytes differ from the expected total.
-				                                		c.AddToCache(VideoPageURL, filePath, title, this.conversionProfile.PreferedQuality, totalTransfer != totalTransfered);
+				                                		VideoCache.Instance.AddToCache(VideoPageURL, filePath, title, this.conversionProfile.PreferedQuality, totalTransfer != totalTransfered);
 				                                	});
 			}
 		}
@@ -1433,7 +1430,7 @@ namespace VD.Core.Tasks
 		[XmlIgnore]
 		public bool IsFromCache
 		{
-			get { return !(cacheItem == null); }
+			get { return cacheItem != null; }
 		}
 
 		public DownloadTaskState GetState()
@@ -1484,13 +1481,10 @@ namespace VD.Core.Tasks
 
 		public void VideoResourceInfoRenew()
 		{
-            long timeDiff;
-            DateTime srvRenewChecked = DateTime.Now;
-            // 600000000 ticks of 100 ns are 60 seconds, so resource info older than a minute, or a
-            // task with no mirrors yet, is fetched again.
-            timeDiff = srvRenewChecked.Ticks - this.VideoResourceInfo.Timestamp.Ticks;
+            // Resource info older than a minute, or a task with no mirrors yet, is fetched again.
+            long timeDiff = DateTime.Now.Ticks - this.VideoResourceInfo.Timestamp.Ticks;
 
-            if (timeDiff >= 600000000 || Mirrors == null)
+            if (timeDiff >= TimeSpan.TicksPerMinute || Mirrors == null)
 			{
 				SetVideoResourceInfo(VideoPageURL);
 				UpdateMirrors();
@@ -1599,16 +1593,16 @@ namespace VD.Core.Tasks
                         if (match.Success)
                         {
                             Decimal percent = Decimal.Parse(match.Groups["completness"].Value, CultureInfo.InvariantCulture.NumberFormat);
-                            Decimal downloadedBytes = Decimal.Parse(match.Groups["downloadedBytes"].Value, CultureInfo.InvariantCulture.NumberFormat);
+                            Decimal downloadedKilobytes = Decimal.Parse(match.Groups["downloadedBytes"].Value, CultureInfo.InvariantCulture.NumberFormat);
 
                             // The downloadedBytes group is taken as kilobytes. For example, 512.0
                             // at 25.0% gives 524288 bytes, and the total is estimated as
                             // 524288*100/25 = 2097152. At 0% the previous EndPosition is kept.
-                            long realVal = (long)(downloadedBytes*1024);
+                            long downloadedBytes = (long)(downloadedKilobytes*1024);
                             if(percent > 0)
-                                infoSegment.EndPosition = (long)((realVal*100)/percent);
+                                infoSegment.EndPosition = (long)((downloadedBytes*100)/percent);
 
-                            infoSegment.SetStartPosition(realVal);
+                            infoSegment.SetStartPosition(downloadedBytes);
                             
                             UpdateProcessState(TaskStatus.Downloading);
 
