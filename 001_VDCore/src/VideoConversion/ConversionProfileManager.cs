@@ -672,10 +672,10 @@ namespace VD.Core.VideoConversion
                 case VideoConversionProfile.TargetDevices.Nokia: return ConverterOptionsNokia.GetConversionString(vcp);
                 case VideoConversionProfile.TargetDevices.Original: return null;
                 case VideoConversionProfile.TargetDevices.PSP: return ConverterOptionsPSP.GetConversionString(vcp);
-                // Wii, XBox360 and Zune share the PSP option builder.
-                case VideoConversionProfile.TargetDevices.Wii: return ConverterOptionsPSP.GetConversionString(vcp);
-                case VideoConversionProfile.TargetDevices.XBox360: return ConverterOptionsPSP.GetConversionString(vcp);
-                case VideoConversionProfile.TargetDevices.Zune: return ConverterOptionsPSP.GetConversionString(vcp);
+                // Wii, XBox360 and Zune fill in the file names themselves, so they get back the {0} and {1} slots.
+                case VideoConversionProfile.TargetDevices.Wii: return ConverterOptionsWii.GetConversionString(vcp, "{0}", "{1}");
+                case VideoConversionProfile.TargetDevices.XBox360: return ConverterOptionsXBox360.GetConversionString(vcp, "{0}", "{1}");
+                case VideoConversionProfile.TargetDevices.Zune: return ConverterOptionsZune.GetConversionString(vcp, "{0}", "{1}");
                 case VideoConversionProfile.TargetDevices.ThreeGP: return ConverterOptions3GP.GetConversionString(vcp);    // 3GP conversion profile
                 case VideoConversionProfile.TargetDevices.TV: return ConverterOptionsTV.GetConversionString(vcp);    // TV conversion profile (ntsc/pal)
                 default: return null;
