@@ -5,7 +5,6 @@ using System.Text.RegularExpressions;
 using System.Web;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Input;
 using VD.Core.Common;
 using VD.Core.ErrorManagement;
 using VD.Core.Protocols;
